@@ -19,5 +19,20 @@ namespace CardEncoding
         {
             return true;
         }
+
+        protected override bool DoOverwriteCard(CCI oldCCI, CCI newCCI, IDictionary<string, string> data)
+        {
+            return true;
+        }
+
+        protected override bool DoResetCard(CCI cci)
+        {
+            return true;
+        }
+
+        protected override IDictionary<string, string> DoReadFromCard(CCI cci)
+        {
+            return new Dictionary<string, string>();
+        }
     }
 }

@@ -1,5 +1,4 @@
 using CCIParser.Chip;
-using CCIParser.Chip.CcoCards;
 using System;
 using System.Collections.Generic;
 

@@ -72,7 +72,7 @@ namespace CardEncoding
                 new Dictionary<string, string>(),
                 LogInfo);
 
-            var serialNumberBytes = GetCardSerialNumber(retryUntilGotStableResponse: false);
+            var serialNumberBytes = GetCardSerialNumber(false);
 
             if (serialNumberBytes == null)
             {
@@ -170,7 +170,7 @@ namespace CardEncoding
                 new Dictionary<string, string>(),
                 LogInfo);
 
-            var serialNumberBytes = GetCardSerialNumber(retryUntilGotStableResponse: false);
+            var serialNumberBytes = GetCardSerialNumber(false);
 
             if (serialNumberBytes == null)
             {
@@ -369,6 +369,12 @@ namespace CardEncoding
             LogInfo("Finished MifareClassic card reset.");
 
             return true;
+        }
+
+        protected override IDictionary<string, string> DoReadFromCard(CCI cci)
+        {
+            LogWarning("Reading MifareClassic cards is not supported.");
+            return new Dictionary<string, string>();
         }
 
         /// <summary>

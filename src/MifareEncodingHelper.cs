@@ -1,5 +1,5 @@
 using ChipEncoding.Cards.MifareClassic;
-using ChipEncoding.Cards.MifareUtil;
+using static ChipEncoding.Cards.MifareUtil;
 using ChipEncoding.Cards.MifarePlus;
 using ChipEncoding.CardReaders;
 using CCIParser;

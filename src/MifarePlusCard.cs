@@ -105,6 +105,22 @@ namespace CardEncoding
             return true;
         }
 
+        protected override bool DoOverwriteCard(CCI oldCCI, CCI newCCI, IDictionary<string, string> data)
+        {
+            return Failed("Overwriting MifarePlus cards is not supported.");
+        }
+
+        protected override bool DoResetCard(CCI cci)
+        {
+            return Failed("Resetting MifarePlus cards is not supported.");
+        }
+
+        protected override IDictionary<string, string> DoReadFromCard(CCI cci)
+        {
+            LogWarning("Reading MifarePlus cards is not supported.");
+            return new Dictionary<string, string>();
+        }
+
         private bool OverwriteDefaultKeysAndAccessBits(IMifarePlusConnection mifarePlus, CCIParser.Chip.Plus.MifarePlusInstructions instructions, byte[] defaultKey)
         {
             LogInfo("Starting to overwrite default keys and access bits.");

@@ -1,0 +1,80 @@
+// Stand-in for ChipEncoding.Cards.MifareUtil, part of the outside ChipEncoding library that no
+// registry serves: MIFARE access conditions and their access bits (trailer bytes 6 to 8).
+namespace ChipEncoding.Cards
+{
+    public static class MifareUtil
+    {
+        /// <summary>
+        /// Each value is the 3-bit access code C1C2C3 of a data block; aliases share a code.
+        /// </summary>
+        public enum BlockAccessCondition
+        {
+            Key_AB = 0b000,
+            ReadKeyABWriteKeyAB = Key_AB,
+            Condition1 = Key_AB,
+            Key_A = 0b001,
+            MAC_KeyA = 0b010,
+            MAC_AnyKey = 0b011,
+            Key_B = 0b100,
+            MAC_KeyAB = 0b101,
+            Always = 0b110,
+            Never = 0b111
+        }
+
+        /// <summary>
+        /// Each value is the 3-bit access code C1C2C3 of the sector trailer; aliases share a code.
+        /// </summary>
+        public enum TrailerAccessCondition
+        {
+            MAC_KeyA = 0b000,
+            Key_A = 0b001,
+            ReadKeyAWriteKeyA = Key_A,
+            Condition4 = Key_A,
+            MAC_AnyKey = 0b010,
+            Key_B = 0b011,
+            ReadKeyABWriteKeyB = Key_B,
+            Condition6 = Key_B,
+            MAC_KeyAB = 0b100,
+            Key_AB = 0b101,
+            ReadKeyAWriteKeyB = Key_AB,
+            Condition5 = Key_AB,
+            Always = 0b110,
+            Never = 0b111
+        }
+
+        public static BlockAccessCondition GetBlockAccessCondition(byte[] sectorTrailer, int blockIndex)
+        {
+            return (BlockAccessCondition)GetAccessCode(sectorTrailer, blockIndex);
+        }
+
+        public static TrailerAccessCondition GetTrailerAccessCondition(byte[] sectorTrailer)
+        {
+            return (TrailerAccessCondition)GetAccessCode(sectorTrailer, 3);
+        }
+
+        /// <summary>
+        /// Lays the four codes (blocks 0 to 2, then the trailer) into the three access bytes:
+        /// ~C2 ~C1, C1 ~C3, C3 C2, one bit per block in each nibble.
+        /// </summary>
+        internal static byte[] GetAccessBytes(int[] accessCodes)
+        {
+            int c1 = 0, c2 = 0, c3 = 0;
+            for (var i = 0; i < 4; i++)
+            {
+                c1 |= (accessCodes[i] >> 2 & 1) << i;
+                c2 |= (accessCodes[i] >> 1 & 1) << i;
+                c3 |= (accessCodes[i] & 1) << i;
+            }
+
+            return new[] { (byte)((~c2 & 0xF) << 4 | (~c1 & 0xF)), (byte)(c1 << 4 | (~c3 & 0xF)), (byte)(c3 << 4 | c2) };
+        }
+
+        private static int GetAccessCode(byte[] sectorTrailer, int index)
+        {
+            var c1 = sectorTrailer[7] >> 4;
+            var c2 = sectorTrailer[8];
+            var c3 = sectorTrailer[8] >> 4;
+            return (c1 >> index & 1) << 2 | (c2 >> index & 1) << 1 | (c3 >> index & 1);
+        }
+    }
+}

@@ -1,0 +1,20 @@
+// Stand-in for enums of the outside ChipEncoding library that no registry serves.
+namespace ChipEncoding
+{
+    public enum EncodingLogLevel
+    {
+        Debug,
+        Info,
+        Warning,
+        Warn = Warning,
+        Error,
+        Critical
+    }
+
+    public enum CardConnectResult
+    {
+        Success,
+        Connected = Success,
+        NoCardPresent
+    }
+}
