@@ -72,7 +72,7 @@ namespace CardEncoding
 					}
 
                     // Get serial number
-                    byte[] cardSerialNumber = card.GetCardSerialNumber(cci.CardSerialNumberOrder == ByteOrder.LittleEndian);
+                    byte[] cardSerialNumber = card.GetCardSerialNumber(cci.CardSerialNumberOrder == ByteOrder.BigEndian);
 
                     // Process read instructions
                     IDictionary<string, string> cardReadData = null;

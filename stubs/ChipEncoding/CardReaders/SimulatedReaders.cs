@@ -1,0 +1,109 @@
+// Stand-in for the card readers and the cards on them: a reader with a card is a device, which is
+// not rebuilt. These plain stand-ins hold the card's state; the chip classes (MifareClassic, ...)
+// apply the chip's rules to it.
+using System;
+using ChipEncoding.Cards.IClass;
+using ChipEncoding.Cards.MifarePlus;
+
+namespace ChipEncoding.CardReaders
+{
+    /// <summary>
+    /// A card as a reader sees it: its UID, and the session state a chip drops when the reader
+    /// disconnects.
+    /// </summary>
+    public class SimulatedCard
+    {
+        public byte[] Uid { get; }
+
+        public SimulatedCard(byte[] uid)
+        {
+            Uid = uid;
+        }
+
+        protected internal virtual void EndSession()
+        {
+        }
+    }
+
+    /// <summary>
+    /// What every reader stand-in shares: a name, a reader serial number (null when it cannot be
+    /// read), a contactless flag and the card now on it (null for none).
+    /// </summary>
+    public abstract class SimulatedReaderBase : ICardReader
+    {
+        public string Name { get; }
+        public string ReaderSerialNumber { get; }
+        public bool IsContactless { get; }
+        public SimulatedCard Card { get; set; }
+        public bool IsConnectedToCard { get; private set; }
+
+        protected SimulatedReaderBase(string name, string readerSerialNumber, bool isContactless)
+        {
+            Name = name;
+            ReaderSerialNumber = readerSerialNumber;
+            IsContactless = isContactless;
+        }
+
+        public CardConnectResult ConnectToCard(TimeSpan timeout)
+        {
+            IsConnectedToCard = Card != null;
+            return IsConnectedToCard ? CardConnectResult.Success : CardConnectResult.NoCardPresent;
+        }
+
+        public void DisconnectFromCard()
+        {
+            IsConnectedToCard = false;
+            Card?.EndSession();
+        }
+
+        public byte[] GetCardSerialNumber()
+        {
+            return ConnectedCard<SimulatedCard>().Uid;
+        }
+
+        public string GetCardReaderSerialNumber()
+        {
+            return ReaderSerialNumber ?? throw new CardReaderException($"Reader '{Name}' did not report a serial number.");
+        }
+
+        public void Dispose()
+        {
+            DisconnectFromCard();
+        }
+
+        /// <summary>
+        /// The connected card, which must be of the chip type a command is for.
+        /// </summary>
+        internal T ConnectedCard<T>() where T : SimulatedCard
+        {
+            if (!IsConnectedToCard)
+            {
+                throw new CardReaderException($"Reader '{Name}' is not connected to a card.");
+            }
+
+            return Card as T ?? throw new CardReaderException($"The card on reader '{Name}' does not answer {typeof(T).Name} commands.");
+        }
+    }
+
+    /// <summary>
+    /// A 13.56 MHz PC/SC reader for MIFARE Classic, Plus, DESFire and iCLASS cards.
+    /// </summary>
+    public class SimulatedCardReader : SimulatedReaderBase, IMifareClassicCardReader, IMifarePlusCardReader, IMifareDesfireCardReader, IIClassCardReader
+    {
+        public SimulatedCardReader(string name, string readerSerialNumber = null, bool isContactless = true) : base(name, readerSerialNumber, isContactless)
+        {
+        }
+
+        public IMifarePlusConnection GetCardConnection(Action<EncodingLogLevel, string> logger) => throw new NotImplementedException("Filled by issue 5 (MIFARE Plus).");
+        public bool Reset() => throw new NotImplementedException("Filled by issue 5 (MIFARE Plus).");
+        public void BeginTransaction() => throw new NotImplementedException("Filled by issue 5 (MIFARE Plus).");
+        public void OpenGenericSession() => throw new NotImplementedException("Filled by issue 5 (MIFARE Plus).");
+        public void SwitchToProtocolISO_14443_A4() => throw new NotImplementedException("Filled by issue 5 (MIFARE Plus).");
+        public void CloseGenericSession() => throw new NotImplementedException("Filled by issue 5 (MIFARE Plus).");
+
+        public bool IsSecuredSessionOpen => throw new NotImplementedException("Filled by issue 6 (iCLASS).");
+        public IClassResponseCode StartSecuredSession(bool clearAuthenticationFlags) => throw new NotImplementedException("Filled by issue 6 (iCLASS).");
+        public IClassResponseCode EndSecuredSession() => throw new NotImplementedException("Filled by issue 6 (iCLASS).");
+        public byte[] GetPACSBits() => throw new NotImplementedException("Filled by issue 6 (iCLASS).");
+    }
+}
