@@ -94,12 +94,41 @@ namespace ChipEncoding.CardReaders
         {
         }
 
-        public IMifarePlusConnection GetCardConnection(Action<EncodingLogLevel, string> logger) => throw new NotImplementedException("Filled by issue 5 (MIFARE Plus).");
-        public bool Reset() => throw new NotImplementedException("Filled by issue 5 (MIFARE Plus).");
-        public void BeginTransaction() => throw new NotImplementedException("Filled by issue 5 (MIFARE Plus).");
-        public void OpenGenericSession() => throw new NotImplementedException("Filled by issue 5 (MIFARE Plus).");
-        public void SwitchToProtocolISO_14443_A4() => throw new NotImplementedException("Filled by issue 5 (MIFARE Plus).");
-        public void CloseGenericSession() => throw new NotImplementedException("Filled by issue 5 (MIFARE Plus).");
+        private bool _isGenericSessionOpen;
+
+        public IMifarePlusConnection GetCardConnection(Action<EncodingLogLevel, string> logger) => new MifarePlusConnection(this);
+
+        /// <summary>
+        /// Resets the card in the field: a committed level 0 MIFARE Plus card comes back at level 1.
+        /// </summary>
+        public bool Reset()
+        {
+            _isGenericSessionOpen = false;
+            Card?.EndSession();
+            (Card as SimulatedMifarePlusCard)?.Reset();
+            return IsConnectedToCard;
+        }
+
+        /// <summary>
+        /// Exclusive access to the reader, which the stand-in always has.
+        /// </summary>
+        public void BeginTransaction()
+        {
+        }
+
+        public void OpenGenericSession() => _isGenericSessionOpen = true;
+
+        public void SwitchToProtocolISO_14443_A4()
+        {
+            if (!_isGenericSessionOpen)
+            {
+                throw new CardReaderException("No generic session is open.");
+            }
+
+            ConnectedCard<SimulatedMifarePlusCard>().IsIsoProtocol = true;
+        }
+
+        public void CloseGenericSession() => _isGenericSessionOpen = false;
 
         public bool IsSecuredSessionOpen => throw new NotImplementedException("Filled by issue 6 (iCLASS).");
         public IClassResponseCode StartSecuredSession(bool clearAuthenticationFlags) => throw new NotImplementedException("Filled by issue 6 (iCLASS).");

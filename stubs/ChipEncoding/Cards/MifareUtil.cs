@@ -69,6 +69,36 @@ namespace ChipEncoding.Cards
             return new[] { (byte)((~c2 & 0xF) << 4 | (~c1 & 0xF)), (byte)(c1 << 4 | (~c3 & 0xF)), (byte)(c3 << 4 | c2) };
         }
 
+        /// <summary>
+        /// Whether key A or key B may write a data block (index 0 to 2) or, for index 3, the whole
+        /// trailer under these access bits, as the datasheet tables give it.
+        /// </summary>
+        internal static bool MayWrite(byte[] sectorTrailer, int index, bool withKeyB)
+        {
+            return (index == 3 ? TrailerWriters : BlockWriters)[GetAccessCode(sectorTrailer, index)].IndexOf(withKeyB ? 'B' : 'A') >= 0;
+        }
+
+        /// <summary>
+        /// Whether key A or key B may write the sector's keys under these access bits.
+        /// </summary>
+        internal static bool MayWriteKeys(byte[] sectorTrailer, bool withKeyB)
+        {
+            return KeyWriters[GetAccessCode(sectorTrailer, 3)].IndexOf(withKeyB ? 'B' : 'A') >= 0;
+        }
+
+        private static readonly string[] BlockWriters = { "AB", "", "", "B", "B", "", "B", "" };
+        private static readonly string[] TrailerWriters = { "", "A", "", "B", "", "B", "", "" };
+        private static readonly string[] KeyWriters = { "A", "A", "", "B", "B", "", "", "" };
+
+        /// <summary>
+        /// Each access byte nibble must be the inverse of its copy.
+        /// </summary>
+        internal static bool HasConsistentAccessBits(byte[] sectorTrailer)
+        {
+            return (byte)~sectorTrailer[6] == (byte)((sectorTrailer[8] & 0x0F) << 4 | sectorTrailer[7] >> 4)
+                && (byte)~(sectorTrailer[7] & 0x0F) == (byte)(0xF0 | sectorTrailer[8] >> 4);
+        }
+
         private static int GetAccessCode(byte[] sectorTrailer, int index)
         {
             var c1 = sectorTrailer[7] >> 4;

@@ -113,13 +113,11 @@ namespace ChipEncoding.Cards.MifareClassic
 
             var blocks = card.Sectors[sectorNumber];
             var isTrailer = blockNumber == blocks.Length - 1;
-            var accessCode = isTrailer
-                ? (int)MifareUtil.GetTrailerAccessCondition(blocks.Last())
-                : (int)MifareUtil.GetBlockAccessCondition(blocks.Last(), blocks.Length == 4 ? blockNumber : blockNumber / 5);
-            var writers = isTrailer ? TrailerWriters[accessCode] : BlockWriters[accessCode];
+            var index = isTrailer ? 3 : blocks.Length == 4 ? blockNumber : blockNumber / 5;
             var block = data.Concat(new byte[16 - data.Length]).ToArray();
-            if ((sectorNumber == 0 && blockNumber == 0) || !writers.Contains(card.Authenticated.Value.KeyType)
-                || (isTrailer && !HasConsistentAccessBits(block)))
+            if ((sectorNumber == 0 && blockNumber == 0)
+                || !MifareUtil.MayWrite(blocks.Last(), index, card.Authenticated.Value.KeyType == KeyType.MifareClassicKeyTypeB)
+                || (isTrailer && !MifareUtil.HasConsistentAccessBits(block)))
             {
                 return new Response(MifareClassicResponseCode.SecurityStatusNotSatisfied);
             }
@@ -127,20 +125,6 @@ namespace ChipEncoding.Cards.MifareClassic
             blocks[blockNumber] = block;
             return new Response(status);
         }
-
-        private static readonly KeyType[] KeyA = { KeyType.MifareClassicKeyTypeA };
-        private static readonly KeyType[] KeyB = { KeyType.MifareClassicKeyTypeB };
-        private static readonly KeyType[] NoKey = { };
-
-        /// <summary>
-        /// Which key may write a data block under access codes 000 to 111 (datasheet table).
-        /// </summary>
-        private static readonly KeyType[][] BlockWriters = { KeyA.Concat(KeyB).ToArray(), NoKey, NoKey, KeyB, KeyB, NoKey, KeyB, NoKey };
-
-        /// <summary>
-        /// Which key may write a whole trailer, keys and access bits, under codes 000 to 111.
-        /// </summary>
-        private static readonly KeyType[][] TrailerWriters = { NoKey, KeyA, NoKey, KeyB, NoKey, KeyB, NoKey, NoKey };
 
         private static MifareClassicResponseCode Check(SimulatedMifareClassicCard card, int sectorNumber, int blockNumber, int length)
         {
@@ -155,12 +139,6 @@ namespace ChipEncoding.Cards.MifareClassic
             }
 
             return length < 0 || length > 16 ? MifareClassicResponseCode.WrongLength : MifareClassicResponseCode.Success;
-        }
-
-        private static bool HasConsistentAccessBits(byte[] trailer)
-        {
-            return (byte)~trailer[6] == (byte)((trailer[8] & 0x0F) << 4 | trailer[7] >> 4)
-                && (byte)~(trailer[7] & 0x0F) == (byte)(0xF0 | trailer[8] >> 4);
         }
     }
 
