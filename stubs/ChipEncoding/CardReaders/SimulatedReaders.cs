@@ -2,6 +2,8 @@
 // not rebuilt. These plain stand-ins hold the card's state; the chip classes (MifareClassic, ...)
 // apply the chip's rules to it.
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using ChipEncoding.Cards.IClass;
 using ChipEncoding.Cards.MifarePlus;
 
@@ -130,9 +132,41 @@ namespace ChipEncoding.CardReaders
 
         public void CloseGenericSession() => _isGenericSessionOpen = false;
 
-        public bool IsSecuredSessionOpen => throw new NotImplementedException("Filled by issue 6 (iCLASS).");
-        public IClassResponseCode StartSecuredSession(bool clearAuthenticationFlags) => throw new NotImplementedException("Filled by issue 6 (iCLASS).");
-        public IClassResponseCode EndSecuredSession() => throw new NotImplementedException("Filled by issue 6 (iCLASS).");
-        public byte[] GetPACSBits() => throw new NotImplementedException("Filled by issue 6 (iCLASS).");
+        /// <summary>
+        /// The iCLASS key slots: the default slots hold the factory key.
+        /// </summary>
+        internal Dictionary<OmnikeyKeyNumber, byte[]> KeySlots { get; } = Enum.GetValues(typeof(OmnikeyKeyNumber)).Cast<OmnikeyKeyNumber>()
+            .Where(slot => slot != OmnikeyKeyNumber.TemporaryKey)
+            .ToDictionary(slot => slot, _ => SimulatedIClassCard.FactoryKey);
+
+        public bool IsSecuredSessionOpen { get; private set; }
+
+        public IClassResponseCode StartSecuredSession(bool clearAuthenticationFlags)
+        {
+            if (!(Card is SimulatedIClassCard) || !IsConnectedToCard)
+            {
+                return IClassResponseCode.NoCard;
+            }
+
+            IsSecuredSessionOpen = true;
+            return IClassResponseCode.Success;
+        }
+
+        /// <summary>
+        /// Ending the session ends every authentication.
+        /// </summary>
+        public IClassResponseCode EndSecuredSession()
+        {
+            if (!IsSecuredSessionOpen)
+            {
+                return IClassResponseCode.SessionNotOpen;
+            }
+
+            IsSecuredSessionOpen = false;
+            Card?.EndSession();
+            return IClassResponseCode.Success;
+        }
+
+        public byte[] GetPACSBits() => ConnectedCard<SimulatedIClassCard>().PacsBits;
     }
 }
