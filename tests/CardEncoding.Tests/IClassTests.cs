@@ -50,19 +50,6 @@ namespace CardEncoding.Tests
             return instructions;
         }
 
-        /// <summary>
-        /// A 26-bit format: parity, 8-bit facility, 16-bit card number, parity.
-        /// </summary>
-        private static CardNumberFormat Wiegand26()
-        {
-            var format = new CardNumberFormat();
-            format.Fields.Add(new CardNumberField { Name = "Parity", Offset = 0, Length = 1 });
-            format.Fields.Add(new CardNumberField { Name = "Facility", Offset = 1, Length = 8, HasValue = true });
-            format.Fields.Add(new CardNumberField { Name = "CardNumber", Offset = 9, Length = 16, HasValue = true });
-            format.Fields.Add(new CardNumberField { Name = "Parity2", Offset = 25, Length = 1 });
-            return format;
-        }
-
         private static CCI Cci(IClassInstructions instructions) => new CCI { EncodingInstructions = instructions };
 
         private EncodingResult Encode(IClassInstructions instructions, string name = "Twenty bytes of data") =>

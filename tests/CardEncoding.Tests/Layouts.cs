@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Text;
+using CCIParser.Chip;
 using CCIParser.Data;
 using ChipEncoding;
 
@@ -22,6 +23,19 @@ namespace CardEncoding.Tests
             new DataElement { Constant = hex, Offset = offset };
 
         public static byte[] Hex(string hex) => hex.HexStringToByteArray();
+
+        /// <summary>
+        /// A 26-bit format: parity, 8-bit facility, 16-bit card number, parity.
+        /// </summary>
+        public static CardNumberFormat Wiegand26()
+        {
+            var format = new CardNumberFormat();
+            format.Fields.Add(new CardNumberField { Name = "Parity", Offset = 0, Length = 1 });
+            format.Fields.Add(new CardNumberField { Name = "Facility", Offset = 1, Length = 8, HasValue = true });
+            format.Fields.Add(new CardNumberField { Name = "CardNumber", Offset = 9, Length = 16, HasValue = true });
+            format.Fields.Add(new CardNumberField { Name = "Parity2", Offset = 25, Length = 1 });
+            return format;
+        }
 
         public static byte[] Ascii(string text, int length) =>
             Encoding.ASCII.GetBytes(text).Concat(new byte[length - text.Length]).ToArray();
