@@ -1,7 +1,8 @@
 // Stand-in for the reader factory of the outside ChipEncoding library that no registry serves. It
-// finds the reader stand-ins the caller created, by name.
+// finds the reader stand-ins that are connected, by name.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using ChipEncoding.NativeCalls;
 
 namespace ChipEncoding.CardReaders
@@ -10,20 +11,39 @@ namespace ChipEncoding.CardReaders
     {
         public static ICardReader GetCardReader(string name, EncodingType encodingType, Action<EncodingLogLevel, string> logger = null)
         {
-            throw new NotImplementedException("Filled by issue 8 (CardReaderScanner).");
+            return Find(name) ?? throw new CardReaderException($"No reader named '{name}' is connected.");
         }
 
         public static bool IsContactless(string cardReaderName)
         {
-            throw new NotImplementedException("Filled by issue 8 (CardReaderScanner).");
+            return Find(cardReaderName)?.IsContactless ?? false;
+        }
+
+        private static SimulatedReaderBase Find(string name)
+        {
+            lock (SimulatedReaderBase.Connected)
+            {
+                return SimulatedReaderBase.Connected.FirstOrDefault(reader => reader.Name == name);
+            }
         }
     }
 
     public static class PCSCCardReader
     {
+        /// <summary>
+        /// One name per slot: every connected reader stand-in is one slot.
+        /// </summary>
         public static IList<string> GetPCSCCardReaderNames(IntPtr context, IWinSCard winSCard)
         {
-            throw new NotImplementedException("Filled by issue 8 (CardReaderScanner).");
+            if (!WinSCard.IsValidContext(context))
+            {
+                throw new CardReaderException($"0x{context.ToInt64():X} is no established context.");
+            }
+
+            lock (SimulatedReaderBase.Connected)
+            {
+                return SimulatedReaderBase.Connected.Select(reader => reader.Name).ToList();
+            }
         }
     }
 }

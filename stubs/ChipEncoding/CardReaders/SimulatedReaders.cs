@@ -29,10 +29,13 @@ namespace ChipEncoding.CardReaders
 
     /// <summary>
     /// What every reader stand-in shares: a name, a reader serial number (null when it cannot be
-    /// read), a contactless flag and the card now on it (null for none).
+    /// read), a contactless flag and the card now on it (null for none). A new reader counts as
+    /// connected to the machine, so PC/SC lists it, until it is taken out of Connected.
     /// </summary>
     public abstract class SimulatedReaderBase : ICardReader
     {
+        public static List<SimulatedReaderBase> Connected { get; } = new List<SimulatedReaderBase>();
+
         public string Name { get; }
         public string ReaderSerialNumber { get; }
         public bool IsContactless { get; }
@@ -44,6 +47,10 @@ namespace ChipEncoding.CardReaders
             Name = name;
             ReaderSerialNumber = readerSerialNumber;
             IsContactless = isContactless;
+            lock (Connected)
+            {
+                Connected.Add(this);
+            }
         }
 
         public CardConnectResult ConnectToCard(TimeSpan timeout)

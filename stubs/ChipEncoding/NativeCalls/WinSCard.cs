@@ -1,6 +1,7 @@
 // Stand-in for the PC/SC layer (winscard) of the outside ChipEncoding library that no registry
-// serves.
+// serves: contexts for listing the reader stand-ins.
 using System;
+using System.Collections.Generic;
 
 namespace ChipEncoding.NativeCalls
 {
@@ -10,6 +11,9 @@ namespace ChipEncoding.NativeCalls
         WinSCard.Result SCardReleaseContext(IntPtr context);
     }
 
+    /// <summary>
+    /// A context is valid from SCardEstablishContext until SCardReleaseContext.
+    /// </summary>
     public class WinSCard : IWinSCard
     {
         public enum Result : uint
@@ -20,19 +24,37 @@ namespace ChipEncoding.NativeCalls
 
         public enum Scope : uint
         {
-            User = 0,
-            Terminal = 1,
             System = 2
         }
 
+        private static readonly HashSet<IntPtr> Contexts = new HashSet<IntPtr>();
+        private static long _lastContext;
+
         public Result SCardEstablishContext(Scope scope, IntPtr reserved1, IntPtr reserved2, out IntPtr context)
         {
-            throw new NotImplementedException("Filled by issue 8 (CardReaderScanner).");
+            lock (Contexts)
+            {
+                context = new IntPtr(++_lastContext);
+                Contexts.Add(context);
+            }
+
+            return Result.Success;
         }
 
         public Result SCardReleaseContext(IntPtr context)
         {
-            throw new NotImplementedException("Filled by issue 8 (CardReaderScanner).");
+            lock (Contexts)
+            {
+                return Contexts.Remove(context) ? Result.Success : Result.InvalidHandle;
+            }
+        }
+
+        internal static bool IsValidContext(IntPtr context)
+        {
+            lock (Contexts)
+            {
+                return Contexts.Contains(context);
+            }
         }
     }
 
@@ -41,6 +63,9 @@ namespace ChipEncoding.NativeCalls
         public static IWinSCard WinSCard { get; } = new WinSCard();
     }
 
+    /// <summary>
+    /// Passes each call on to Native.WinSCard and reports it, with its result, to the log delegate.
+    /// </summary>
     public class LoggingWinSCard : IWinSCard
     {
         private readonly Action<string> _logDelegate;
@@ -52,12 +77,16 @@ namespace ChipEncoding.NativeCalls
 
         public WinSCard.Result SCardEstablishContext(WinSCard.Scope scope, IntPtr reserved1, IntPtr reserved2, out IntPtr context)
         {
-            throw new NotImplementedException("Filled by issue 8 (CardReaderScanner).");
+            var result = Native.WinSCard.SCardEstablishContext(scope, reserved1, reserved2, out context);
+            _logDelegate($"SCardEstablishContext({scope}) = {result}, context 0x{context.ToInt64():X}");
+            return result;
         }
 
         public WinSCard.Result SCardReleaseContext(IntPtr context)
         {
-            throw new NotImplementedException("Filled by issue 8 (CardReaderScanner).");
+            var result = Native.WinSCard.SCardReleaseContext(context);
+            _logDelegate($"SCardReleaseContext(0x{context.ToInt64():X}) = {result}");
+            return result;
         }
     }
 }
