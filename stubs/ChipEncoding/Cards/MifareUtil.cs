@@ -1,5 +1,7 @@
 // Stand-in for ChipEncoding.Cards.MifareUtil, part of the outside ChipEncoding library that no
 // registry serves: MIFARE access conditions and their access bits (trailer bytes 6 to 8).
+using System.Linq;
+
 namespace ChipEncoding.Cards
 {
     public static class MifareUtil
@@ -70,12 +72,42 @@ namespace ChipEncoding.Cards
         }
 
         /// <summary>
-        /// Whether key A or key B may write a data block (index 0 to 2) or, for index 3, the whole
-        /// trailer under these access bits, as the datasheet tables give it.
+        /// The blocks of a factory card by sector, the last block being the trailer: sectors below
+        /// 32 have 4 blocks, later ones 16. Blocks are zero and trailers FF..FF FF 07 80 69 FF..FF.
         /// </summary>
-        internal static bool MayWrite(byte[] sectorTrailer, int index, bool withKeyB)
+        internal static byte[][][] NewFactorySectors(int sectorCount)
         {
-            return (index == 3 ? TrailerWriters : BlockWriters)[GetAccessCode(sectorTrailer, index)].IndexOf(withKeyB ? 'B' : 'A') >= 0;
+            var sectors = Enumerable.Range(0, sectorCount)
+                .Select(sector => Enumerable.Range(0, sector < 32 ? 4 : 16).Select(_ => new byte[16]).ToArray())
+                .ToArray();
+            foreach (var blocks in sectors)
+            {
+                blocks[blocks.Length - 1] = "FFFFFFFFFFFFFF078069FFFFFFFFFFFF".HexStringToByteArray();
+            }
+
+            return sectors;
+        }
+
+        /// <summary>
+        /// Writes the data, padded with zeros to a whole block, when the sector's access bits let
+        /// key A or key B write that block (datasheet tables). Block 0 of sector 0 is read-only,
+        /// and a trailer with inconsistent access bits is refused.
+        /// </summary>
+        internal static bool TryWriteBlock(byte[][][] sectors, int sectorNumber, int blockNumber, byte[] data, bool withKeyB)
+        {
+            var blocks = sectors[sectorNumber];
+            var isTrailer = blockNumber == blocks.Length - 1;
+            var index = isTrailer ? 3 : blocks.Length == 4 ? blockNumber : blockNumber / 5;
+            var block = data.Concat(new byte[16 - data.Length]).ToArray();
+            if ((sectorNumber == 0 && blockNumber == 0)
+                || (isTrailer ? TrailerWriters : BlockWriters)[GetAccessCode(blocks.Last(), index)].IndexOf(withKeyB ? 'B' : 'A') < 0
+                || (isTrailer && !HasConsistentAccessBits(block)))
+            {
+                return false;
+            }
+
+            blocks[blockNumber] = block;
+            return true;
         }
 
         /// <summary>
@@ -93,7 +125,7 @@ namespace ChipEncoding.Cards
         /// <summary>
         /// Each access byte nibble must be the inverse of its copy.
         /// </summary>
-        internal static bool HasConsistentAccessBits(byte[] sectorTrailer)
+        private static bool HasConsistentAccessBits(byte[] sectorTrailer)
         {
             return (byte)~sectorTrailer[6] == (byte)((sectorTrailer[8] & 0x0F) << 4 | sectorTrailer[7] >> 4)
                 && (byte)~(sectorTrailer[7] & 0x0F) == (byte)(0xF0 | sectorTrailer[8] >> 4);

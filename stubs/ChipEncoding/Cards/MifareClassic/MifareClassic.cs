@@ -111,18 +111,11 @@ namespace ChipEncoding.Cards.MifareClassic
                 return new Response(status);
             }
 
-            var blocks = card.Sectors[sectorNumber];
-            var isTrailer = blockNumber == blocks.Length - 1;
-            var index = isTrailer ? 3 : blocks.Length == 4 ? blockNumber : blockNumber / 5;
-            var block = data.Concat(new byte[16 - data.Length]).ToArray();
-            if ((sectorNumber == 0 && blockNumber == 0)
-                || !MifareUtil.MayWrite(blocks.Last(), index, card.Authenticated.Value.KeyType == KeyType.MifareClassicKeyTypeB)
-                || (isTrailer && !MifareUtil.HasConsistentAccessBits(block)))
+            if (!MifareUtil.TryWriteBlock(card.Sectors, sectorNumber, blockNumber, data, card.Authenticated.Value.KeyType == KeyType.MifareClassicKeyTypeB))
             {
                 return new Response(MifareClassicResponseCode.SecurityStatusNotSatisfied);
             }
 
-            blocks[blockNumber] = block;
             return new Response(status);
         }
 
@@ -155,14 +148,7 @@ namespace ChipEncoding.Cards.MifareClassic
 
         public SimulatedMifareClassicCard(byte[] uid, bool fourK = false) : base(uid)
         {
-            Sectors = Enumerable.Range(0, fourK ? 40 : 16)
-                .Select(sector => Enumerable.Range(0, sector < 32 ? 4 : 16).Select(_ => new byte[16]).ToArray())
-                .ToArray();
-            foreach (var blocks in Sectors)
-            {
-                blocks[blocks.Length - 1] = "FFFFFFFFFFFFFF078069FFFFFFFFFFFF".HexStringToByteArray();
-            }
-
+            Sectors = MifareUtil.NewFactorySectors(fourK ? 40 : 16);
             Array.Copy(uid, Sectors[0][0], uid.Length);
         }
 

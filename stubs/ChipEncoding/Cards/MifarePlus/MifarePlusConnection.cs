@@ -185,18 +185,9 @@ namespace ChipEncoding.Cards.MifarePlus
                 return status;
             }
 
-            var blocks = card.Sectors[sectorNumber];
-            var isTrailer = blockNumber == blocks.Length - 1;
-            var block = data.Concat(new byte[16 - data.Length]).ToArray();
-            if ((sectorNumber == 0 && blockNumber == 0)
-                || !MifareUtil.MayWrite(blocks.Last(), isTrailer ? 3 : blocks.Length == 4 ? blockNumber : blockNumber / 5, card.AuthenticatedSector.Value.KeyType == SectorKeyType.KeyB)
-                || (isTrailer && !MifareUtil.HasConsistentAccessBits(block)))
-            {
-                return MifarePlusResponseCode.ConditionsOfUseNotSatisfied;
-            }
-
-            blocks[blockNumber] = block;
-            return status;
+            return MifareUtil.TryWriteBlock(card.Sectors, sectorNumber, blockNumber, data, card.AuthenticatedSector.Value.KeyType == SectorKeyType.KeyB)
+                ? status
+                : MifarePlusResponseCode.ConditionsOfUseNotSatisfied;
         }
 
         public BlockResponse ReadBlock(int sectorNumber, int blockNumber, int blockCount)

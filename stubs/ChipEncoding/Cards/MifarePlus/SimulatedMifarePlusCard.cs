@@ -33,13 +33,7 @@ namespace ChipEncoding.Cards.MifarePlus
             var defaultKey = MifarePlusConnection.KnownDefaultKeys.First();
             SpecialKeys = new[] { SpecialKeyType.Master, SpecialKeyType.Configuration, SpecialKeyType.Level2Switch, SpecialKeyType.Level3Switch }.ToDictionary(type => type, _ => defaultKey);
             SectorKeys = Enumerable.Range(0, 40).Select(_ => new[] { defaultKey, defaultKey }).ToArray();
-            Sectors = Enumerable.Range(0, 40)
-                .Select(sector => Enumerable.Range(0, sector < 32 ? 4 : 16).Select(_ => new byte[16]).ToArray())
-                .ToArray();
-            foreach (var blocks in Sectors)
-            {
-                blocks[blocks.Length - 1] = "FFFFFFFFFFFFFF078069FFFFFFFFFFFF".HexStringToByteArray();
-            }
+            Sectors = MifareUtil.NewFactorySectors(40);
         }
 
         /// <summary>
@@ -61,11 +55,11 @@ namespace ChipEncoding.Cards.MifarePlus
         }
 
         /// <summary>
-        /// A reset leaves a committed level 0 card at level 1, and drops the protocol switch.
+        /// A reset leaves a committed level 0 card at level 1, and drops the protocol switch; the
+        /// reader ends the session.
         /// </summary>
         internal void Reset()
         {
-            EndSession();
             IsIsoProtocol = false;
             if (SecurityLevel == SecurityLevel.Level0 && IsPersonalizationCommitted)
             {
