@@ -181,7 +181,7 @@ namespace CardEncoding
                             cardData = cardData.Reverse().ToArray();
                         }
                         var strHex = string.Join("", cardData.Select(b => b.ToString("X2")));
-                        return inputFormat == InputFormat.Hexadecimal ? strHex : System.Numerics.BigInteger.Parse(strHex, System.Globalization.NumberStyles.HexNumber).ToString();
+                        return inputFormat == InputFormat.Hexadecimal ? strHex : System.Numerics.BigInteger.Parse("0" + strHex, System.Globalization.NumberStyles.HexNumber).ToString();
                     }
                 case DataFormat.BCDPreceededByLength:
                     // Returns only the single byte after the length byte, as ASCII.

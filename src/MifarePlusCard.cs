@@ -391,9 +391,9 @@ namespace CardEncoding
                 var firstSectorBlockNumber = FirstWriteableBlockForSector(sectorNumber);
                 var sectorSize = SectorSizeInBytes(sectorNumber);
                 if (data.Length > sectorSize) return Failed($"Too much data for sector {sectorNumber}, expected at most {sectorSize}, got {data.Length} bytes.");
-                // Data is written in whole 16-byte blocks starting at the sector's first writable
-                // block. For example, 40 bytes produce two block writes.
-                for (int i = 0; i < data.Length / BlockSizeInBytes; i++)
+                // Data is written in 16-byte blocks starting at the sector's first writable
+                // block, a short final block included. For example, 40 bytes produce three block writes.
+                for (int i = 0; i * BlockSizeInBytes < data.Length; i++)
                 {
                     result = mifarePlus.WritePersonalizationBlock(sectorNumber, firstSectorBlockNumber + i, data.Skip(i * 16).Take(BlockSizeInBytes).ToArray());
                     if (result != MifarePlusResponseCode.Success) return Failed($"Failed to write data to sector {sectorNumber}: {result}.");

@@ -81,7 +81,7 @@ namespace CardEncoding.Tests
         [InlineData(DataFormat.Pcd, InputFormat.Hexadecimal, ByteOrder.BigEndian, "1234", "4D2")]
         [InlineData(DataFormat.PcdNoFivePacked, InputFormat.Decimal, ByteOrder.BigEndian, "123456789099", "1234567890")]
         [InlineData(DataFormat.Binary, InputFormat.Hexadecimal, ByteOrder.LittleEndian, "0102", "0201")]
-        [InlineData(DataFormat.Binary, InputFormat.Decimal, ByteOrder.BigEndian, "0201", "513")]
+        [InlineData(DataFormat.Binary, InputFormat.Decimal, ByteOrder.BigEndian, "EF01", "61185")]
         [InlineData(DataFormat.BCDPreceededByLength, InputFormat.Decimal, ByteOrder.BigEndian, "024142", "A")]
         [InlineData(DataFormat.Hid35BitCorporate1000, InputFormat.Decimal, ByteOrder.BigEndian, "0001579A00", "43981")]
         [InlineData(DataFormat.HexToDecimalText, InputFormat.Decimal, ByteOrder.BigEndian, "30413042", "0B0A")]

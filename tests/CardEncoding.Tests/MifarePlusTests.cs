@@ -63,13 +63,16 @@ namespace CardEncoding.Tests
         public void ALevel0CardIsPersonalizedRaisedToLevel3AndKeyed()
         {
             var card = Place(new SimulatedMifarePlusCard(Uid, SecurityLevel.Level0, supportsLevel2: true));
+            var layout = Layout();
+            layout.Sectors[1].DataElements.Add(Constant("0A0B0C0D", 16));
 
-            Assert.True(Encode(Layout()));
+            Assert.True(Encode(layout));
 
             Assert.Equal(SecurityLevel.Level3, card.SecurityLevel);
             Assert.Equal(Hex(Key("10")), card.SpecialKeys[SpecialKeyType.Master]);
             Assert.Equal(Hex(Key("30")), card.SpecialKeys[SpecialKeyType.Level2Switch]);
             Assert.Equal(Ascii("Alice", 16), card.Sectors[1][0]);
+            Assert.Equal(Hex("0A0B0C0D" + new string('0', 24)), card.Sectors[1][1]);
             Assert.Equal(new[] { Hex(Key("A1")), Hex(Key("B1")) }, card.SectorKeys[1]);
             Assert.Equal(Hex(SectorTrailer), card.Sectors[1][3]);
             Assert.Equal(new[] { Hex(Key("A2")), Hex(Key("B2")) }, card.SectorKeys[2]);

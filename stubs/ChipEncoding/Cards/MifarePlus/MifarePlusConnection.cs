@@ -249,12 +249,12 @@ namespace ChipEncoding.Cards.MifarePlus
                 return MifarePlusResponseCode.InvalidBlockNumber;
             }
 
-            if (data.Length != 16)
+            if (data.Length > 16)
             {
                 return MifarePlusResponseCode.LengthError;
             }
 
-            card.PendingBlocks[(sectorNumber, blockNumber)] = data;
+            card.PendingBlocks[(sectorNumber, blockNumber)] = data.Concat(new byte[16 - data.Length]).ToArray();
             return MifarePlusResponseCode.Success;
         }
 
