@@ -9,17 +9,11 @@ namespace ChipEncoding
     public static class Util
     {
         /// <summary>
-        /// Reads two hex digits per byte; spaces, '-' and ':' between them are skipped. Null or
-        /// empty text gives an empty array.
+        /// Reads two hex digits per byte. Null or empty text gives an empty array.
         /// </summary>
         public static byte[] HexStringToByteArray(this string hex)
         {
-            var digits = new string((hex ?? "").Where(c => !" -:".Contains(c)).ToArray());
-            if (digits.Length % 2 != 0)
-            {
-                throw new FormatException($"Hex string '{hex}' has an odd number of digits.");
-            }
-
+            var digits = hex ?? "";
             return Enumerable.Range(0, digits.Length / 2).Select(i => Convert.ToByte(digits.Substring(i * 2, 2), 16)).ToArray();
         }
 
@@ -66,11 +60,6 @@ namespace ChipEncoding
                 var result = BigInteger.Zero;
                 foreach (var digit in bcd.SelectMany(b => new[] { b >> 4, b & 0x0F }))
                 {
-                    if (digit > 9)
-                    {
-                        throw new FormatException($"0x{digit:X} is not a BCD digit.");
-                    }
-
                     result = result * 10 + digit;
                 }
 

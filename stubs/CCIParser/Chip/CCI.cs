@@ -91,7 +91,6 @@ namespace CCIParser.Chip
         A,
         KeyA = A,
         B,
-        KeyB = B,
         AB,
         B2
     }

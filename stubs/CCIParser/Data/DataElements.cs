@@ -94,16 +94,10 @@ namespace CCIParser.Data
         }
 
         /// <summary>
-        /// With fillGaps every segment lands at its offset in one array of Length bytes, zeros in
-        /// between; without it the segments' bytes are joined end to end.
+        /// Every segment lands at its offset in one array of Length bytes, zeros in between.
         /// </summary>
         public byte[] ToByteArray(bool fillGaps = true)
         {
-            if (!fillGaps)
-            {
-                return Segments.SelectMany(segment => segment.Data).ToArray();
-            }
-
             var result = new byte[Length];
             foreach (var segment in Segments)
             {

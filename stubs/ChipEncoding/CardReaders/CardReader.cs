@@ -35,11 +35,6 @@ namespace ChipEncoding.CardReaders
         /// </summary>
         public static IList<string> GetPCSCCardReaderNames(IntPtr context, IWinSCard winSCard)
         {
-            if (!WinSCard.IsValidContext(context))
-            {
-                throw new CardReaderException($"0x{context.ToInt64():X} is no established context.");
-            }
-
             lock (SimulatedReaderBase.Connected)
             {
                 return SimulatedReaderBase.Connected.Select(reader => reader.Name).ToList();

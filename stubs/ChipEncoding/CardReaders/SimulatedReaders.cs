@@ -67,7 +67,7 @@ namespace ChipEncoding.CardReaders
 
         public byte[] GetCardSerialNumber()
         {
-            return ConnectedCard<SimulatedCard>().Uid;
+            return ConnectedCard<SimulatedCard>().Uid.ToArray();
         }
 
         public string GetCardReaderSerialNumber()
@@ -103,8 +103,6 @@ namespace ChipEncoding.CardReaders
         {
         }
 
-        private bool _isGenericSessionOpen;
-
         public IMifarePlusConnection GetCardConnection(Action<EncodingLogLevel, string> logger) => new MifarePlusConnection(this);
 
         /// <summary>
@@ -112,7 +110,6 @@ namespace ChipEncoding.CardReaders
         /// </summary>
         public bool Reset()
         {
-            _isGenericSessionOpen = false;
             Card?.EndSession();
             (Card as SimulatedMifarePlusCard)?.Reset();
             return IsConnectedToCard;
@@ -125,19 +122,18 @@ namespace ChipEncoding.CardReaders
         {
         }
 
-        public void OpenGenericSession() => _isGenericSessionOpen = true;
+        public void OpenGenericSession()
+        {
+        }
 
         public void SwitchToProtocolISO_14443_A4()
         {
-            if (!_isGenericSessionOpen)
-            {
-                throw new CardReaderException("No generic session is open.");
-            }
-
             ConnectedCard<SimulatedMifarePlusCard>().IsIsoProtocol = true;
         }
 
-        public void CloseGenericSession() => _isGenericSessionOpen = false;
+        public void CloseGenericSession()
+        {
+        }
 
         /// <summary>
         /// The iCLASS key slots: the default slots hold the factory key.

@@ -1,7 +1,6 @@
 // Stand-in for the PC/SC layer (winscard) of the outside ChipEncoding library that no registry
 // serves: contexts for listing the reader stand-ins.
 using System;
-using System.Collections.Generic;
 
 namespace ChipEncoding.NativeCalls
 {
@@ -11,15 +10,11 @@ namespace ChipEncoding.NativeCalls
         WinSCard.Result SCardReleaseContext(IntPtr context);
     }
 
-    /// <summary>
-    /// A context is valid from SCardEstablishContext until SCardReleaseContext.
-    /// </summary>
     public class WinSCard : IWinSCard
     {
         public enum Result : uint
         {
-            Success = 0x00000000,
-            InvalidHandle = 0x80100003
+            Success = 0x00000000
         }
 
         public enum Scope : uint
@@ -27,34 +22,17 @@ namespace ChipEncoding.NativeCalls
             System = 2
         }
 
-        private static readonly HashSet<IntPtr> Contexts = new HashSet<IntPtr>();
         private static long _lastContext;
 
         public Result SCardEstablishContext(Scope scope, IntPtr reserved1, IntPtr reserved2, out IntPtr context)
         {
-            lock (Contexts)
-            {
-                context = new IntPtr(++_lastContext);
-                Contexts.Add(context);
-            }
-
+            context = new IntPtr(++_lastContext);
             return Result.Success;
         }
 
         public Result SCardReleaseContext(IntPtr context)
         {
-            lock (Contexts)
-            {
-                return Contexts.Remove(context) ? Result.Success : Result.InvalidHandle;
-            }
-        }
-
-        internal static bool IsValidContext(IntPtr context)
-        {
-            lock (Contexts)
-            {
-                return Contexts.Contains(context);
-            }
+            return Result.Success;
         }
     }
 

@@ -52,12 +52,11 @@ namespace ChipEncoding.Cards.MifareDesfire
         }
 
         /// <summary>
-        /// Key numbers 0 to 13, then free access and no access, as DESFire encodes them.
+        /// Key numbers 0 to 13, then free access, as DESFire encodes them.
         /// </summary>
         public enum FileAccessRights
         {
-            Free = 0xE,
-            Never = 0xF
+            Free = 0xE
         }
 
         public class Response<T>
@@ -272,7 +271,7 @@ namespace ChipEncoding.Cards.MifareDesfire
                 return MifareDesfireResponseCode.DuplicateError;
             }
 
-            var application = new SimulatedDesfireApplication(keyType, numberOfKeys) { IsoFileId = supportsIsoFileIds ? isoFileId : 0, DfName = dfName };
+            var application = new SimulatedDesfireApplication(keyType, numberOfKeys);
             application.ChangeKeySettings(changeKey, changeKeyEnabled, freeDirectoryAccess, freeCreateDelete, configurationChangeable);
             Card.Applications[applicationId] = application;
             return MifareDesfireResponseCode.Success;
@@ -294,19 +293,19 @@ namespace ChipEncoding.Cards.MifareDesfire
         }
 
         public MifareDesfireResponseCode CreateStandardDataFile(byte fileNo, CommunicationMode mode, FileAccessRights read, FileAccessRights write, FileAccessRights readWrite, FileAccessRights change, int size, int isoFileId) =>
-            CreateFile(fileNo, size > 0, new SimulatedDesfireFile(SimulatedDesfireFileType.StandardData, mode, read, write, readWrite, change) { Data = new byte[size] });
+            CreateFile(fileNo, size > 0, new SimulatedDesfireFile(SimulatedDesfireFileType.StandardData, read, write, readWrite) { Data = new byte[size] });
 
         public MifareDesfireResponseCode CreateBackupDataFile(byte fileNo, CommunicationMode mode, FileAccessRights read, FileAccessRights write, FileAccessRights readWrite, FileAccessRights change, int size, int isoFileId) =>
-            CreateFile(fileNo, size > 0, new SimulatedDesfireFile(SimulatedDesfireFileType.BackupData, mode, read, write, readWrite, change) { Data = new byte[size] });
+            CreateFile(fileNo, size > 0, new SimulatedDesfireFile(SimulatedDesfireFileType.BackupData, read, write, readWrite) { Data = new byte[size] });
 
         public MifareDesfireResponseCode CreateValueFile(byte fileNo, CommunicationMode mode, FileAccessRights read, FileAccessRights write, FileAccessRights readWrite, FileAccessRights change, int lowerLimit, int upperLimit, int initialValue, bool limitedCreditEnabled, bool getValueFree, int isoFileId) =>
-            CreateFile(fileNo, lowerLimit <= initialValue && initialValue <= upperLimit, new SimulatedDesfireFile(SimulatedDesfireFileType.Value, mode, read, write, readWrite, change) { Value = initialValue, LowerLimit = lowerLimit, UpperLimit = upperLimit });
+            CreateFile(fileNo, lowerLimit <= initialValue && initialValue <= upperLimit, new SimulatedDesfireFile(SimulatedDesfireFileType.Value, read, write, readWrite) { Value = initialValue });
 
         public MifareDesfireResponseCode CreateLinearRecordFile(byte fileNo, CommunicationMode mode, FileAccessRights read, FileAccessRights write, FileAccessRights readWrite, FileAccessRights change, int recordSize, int maximumNumberOfRecords, int isoFileId) =>
-            CreateFile(fileNo, recordSize > 0 && maximumNumberOfRecords > 0, new SimulatedDesfireFile(SimulatedDesfireFileType.LinearRecord, mode, read, write, readWrite, change) { RecordSize = recordSize, MaximumNumberOfRecords = maximumNumberOfRecords });
+            CreateFile(fileNo, recordSize > 0 && maximumNumberOfRecords > 0, new SimulatedDesfireFile(SimulatedDesfireFileType.LinearRecord, read, write, readWrite) { RecordSize = recordSize, MaximumNumberOfRecords = maximumNumberOfRecords });
 
         public MifareDesfireResponseCode CreateCyclicRecordFile(byte fileNo, CommunicationMode mode, FileAccessRights read, FileAccessRights write, FileAccessRights readWrite, FileAccessRights change, int recordSize, int maximumNumberOfRecords, int isoFileId) =>
-            CreateFile(fileNo, recordSize > 0 && maximumNumberOfRecords > 1, new SimulatedDesfireFile(SimulatedDesfireFileType.CyclicRecord, mode, read, write, readWrite, change) { RecordSize = recordSize, MaximumNumberOfRecords = maximumNumberOfRecords });
+            CreateFile(fileNo, recordSize > 0 && maximumNumberOfRecords > 1, new SimulatedDesfireFile(SimulatedDesfireFileType.CyclicRecord, read, write, readWrite) { RecordSize = recordSize, MaximumNumberOfRecords = maximumNumberOfRecords });
 
         private MifareDesfireResponseCode CreateFile(byte fileNo, bool validSizes, SimulatedDesfireFile file)
         {

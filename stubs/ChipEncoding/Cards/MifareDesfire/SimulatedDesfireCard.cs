@@ -120,8 +120,6 @@ namespace ChipEncoding.Cards.MifareDesfire
         public EncryptionMethod KeyType { get; }
         public SimulatedDesfireKey[] Keys { get; }
         public byte KeySettings { get; private set; } = 0x0F;
-        public int IsoFileId { get; set; }
-        public byte[] DfName { get; set; }
         public Dictionary<byte, SimulatedDesfireFile> Files { get; } = new Dictionary<byte, SimulatedDesfireFile>();
 
         public SimulatedDesfireApplication(EncryptionMethod keyType, int numberOfKeys)
@@ -156,21 +154,17 @@ namespace ChipEncoding.Cards.MifareDesfire
     }
 
     /// <summary>
-    /// A data file (Data), a value file (Value and its limits) or a record file (Records). Backup
+    /// A data file (Data), a value file (Value) or a record file (Records). Backup
     /// data and records wait for a commit.
     /// </summary>
     public class SimulatedDesfireFile
     {
         public SimulatedDesfireFileType Type { get; }
-        public CommunicationMode CommunicationMode { get; }
         public FileAccessRights ReadAccess { get; }
         public FileAccessRights WriteAccess { get; }
         public FileAccessRights ReadWriteAccess { get; }
-        public FileAccessRights ChangeAccess { get; }
         public byte[] Data { get; set; }
         public int Value { get; set; }
-        public int LowerLimit { get; set; }
-        public int UpperLimit { get; set; }
         public int RecordSize { get; set; }
         public int MaximumNumberOfRecords { get; set; }
         public List<byte[]> Records { get; } = new List<byte[]>();
@@ -178,14 +172,12 @@ namespace ChipEncoding.Cards.MifareDesfire
         internal byte[] PendingData { get; set; }
         internal List<byte[]> PendingRecords { get; } = new List<byte[]>();
 
-        public SimulatedDesfireFile(SimulatedDesfireFileType type, CommunicationMode communicationMode, FileAccessRights readAccess, FileAccessRights writeAccess, FileAccessRights readWriteAccess, FileAccessRights changeAccess)
+        public SimulatedDesfireFile(SimulatedDesfireFileType type, FileAccessRights readAccess, FileAccessRights writeAccess, FileAccessRights readWriteAccess)
         {
             Type = type;
-            CommunicationMode = communicationMode;
             ReadAccess = readAccess;
             WriteAccess = writeAccess;
             ReadWriteAccess = readWriteAccess;
-            ChangeAccess = changeAccess;
         }
 
         /// <summary>

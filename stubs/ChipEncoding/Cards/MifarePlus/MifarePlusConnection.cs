@@ -11,7 +11,6 @@ namespace ChipEncoding.Cards.MifarePlus
     {
         Level0,
         Level1,
-        Level2,
         Level3
     }
 
