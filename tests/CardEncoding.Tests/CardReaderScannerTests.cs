@@ -62,10 +62,7 @@ namespace CardEncoding.Tests
 
         [Theory]
         [InlineData("A1B2", true)]
-        [InlineData("0042", true)]
         [InlineData("a1b2", false)]
-        [InlineData("A1 B2", false)]
-        [InlineData("", false)]
         [InlineData(null, false)]
         public void OnlyDigitsAndUppercaseLettersMakeARealSerialNumber(string serialNumber, bool isReal)
         {

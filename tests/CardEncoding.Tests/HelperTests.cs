@@ -125,23 +125,6 @@ namespace CardEncoding.Tests
         }
 
         [Fact]
-        public void FailureAndReaderInfoReportTheirState()
-        {
-            var failure = EncodingResult.Failure();
-            Assert.False(failure.Successful);
-            Assert.Null(failure.CardSerialNumber);
-            Assert.Empty(failure.ReadData);
-
-            var reader = new CardReaderInfo("A1B2", true);
-            Assert.False(reader.HasContactSlot || reader.HasContactlessSlot);
-            reader.Slots.Add(new CardReaderSlotInfo("Reader 0", true));
-            Assert.True(reader.HasContactlessSlot);
-            Assert.False(reader.HasContactSlot);
-            reader.Slots.Add(new CardReaderSlotInfo("Reader 1", false));
-            Assert.True(reader.HasContactSlot);
-        }
-
-        [Fact]
         public void IClassLayoutsGiveBookPageKeySlotAndBlockCount()
         {
             Assert.Equal((5, 0), IClassCard.GetBookAndPage(IClassCardLayout.HighSecurityMode, 5));

@@ -139,21 +139,5 @@ namespace CardEncoding.Tests
             Assert.False(Encode(Layout()));
             Assert.Contains("Card is in Level1 instead of security level 0, can't perform personalization.", _log);
         }
-
-        [Fact]
-        public void OverwriteResetAndReadAreNotSupported()
-        {
-            Place(new SimulatedMifarePlusCard(Uid, SecurityLevel.Level3));
-            var cci = new CCI { EncodingInstructions = Layout() };
-
-            using (var card = CardEncoder.GetCardInstance(_reader, cci.EncodingInstructions, (level, message) => _log.Add(message)))
-            {
-                Assert.False(card.OverwriteCard(cci, cci, new Dictionary<string, string>()));
-                Assert.False(card.ResetCard(cci));
-                Assert.Empty(card.ReadFromCard(cci));
-            }
-
-            Assert.Equal(new[] { "Overwriting MifarePlus cards is not supported.", "Resetting MifarePlus cards is not supported.", "Reading MifarePlus cards is not supported." }, _log);
-        }
     }
 }

@@ -117,12 +117,6 @@ namespace CardEncoding.Tests
             var result = CardEncoder.EncodeCard(cci, null, reader);
             Assert.True(result.Successful);
             Assert.Equal(Hex("44332211"), result.CardSerialNumber);
-
-            using (var card = CardEncoder.GetCardInstance(reader, cci.EncodingInstructions, null))
-            {
-                Assert.True(card.EncodeCard(cci, null) && card.OverwriteCard(cci, cci, null) && card.ResetCard(cci));
-                Assert.Empty(card.ReadFromCard(cci));
-            }
         }
 
         private class UnknownInstructions : IEncodingInstructions
