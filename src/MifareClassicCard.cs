@@ -357,6 +357,15 @@ namespace CardEncoding
                     // because the entries above changed.
                     dataToWrite[madSectorNumber][0] = MAD.Crc8(dataToWrite[madSectorNumber].Skip(1));
                 }
+
+                // The directory sectors need not be listed among the sectors that WriteDataToCard
+                // writes, so the edited directory is written here, as overwriting does.
+                var madWriteSucceeded = WriteMADSectors(mifareClassic, encodingInstructions, madBuffer: madSectorNumbers.SelectMany(madSectorNumber => dataToWrite[madSectorNumber]).ToArray());
+
+                if (!madWriteSucceeded)
+                {
+                    return Failed("Failed to write MAD sectors, canceling card reset process.");
+                }
             }
 
             var writeAllTransaksSucceeded = WriteDataToCard(mifareClassic, encodingInstructions, dataToWrite);
@@ -433,6 +442,7 @@ namespace CardEncoding
                 instructions.MagnaCartaData.SectorCount).Sum(sectorNumber => SectorSizeInBytes(sectorNumber));
 
             var buffer = new byte[bufferSize];
+            Exception section2Exception = null;
 
             // Create section 2 MagnaCarta data in a separate STA thread.
             var section2Thread = new Thread(() =>
@@ -446,11 +456,19 @@ namespace CardEncoding
                 catch (Exception ex)
                 {
                     LogWarning($"Exception thrown when calling CreateSection2: {ex.GetType().Name}: '{ex.Message}'.");
+                    section2Exception = ex;
                 }
             });
             section2Thread.SetApartmentState(ApartmentState.STA);
             section2Thread.Start();
             section2Thread.Join();
+
+            // Without section 2 the buffer holds no valid data, so the covered sectors must not be
+            // written.
+            if (section2Exception != null)
+            {
+                throw new InvalidOperationException("Failed to create MagnaCarta section 2 data.", section2Exception);
+            }
 
             var allData = new Dictionary<int, byte[]>();
 
@@ -819,10 +837,10 @@ namespace CardEncoding
                 {
                     var firstBlockInGroup = FirstBlockNumberForGroup(sectorNumber, blockGroup);
 
-                    // Stops once the data does not reach the start of this group. For example, 20
-                    // bytes in sector 1 cover group 0 and part of group 1, and the loop stops at
-                    // group 2 (offset 32 > 20).
-                    if (sectorData.Count() < firstBlockInGroup * BlockSizeInBytes)
+                    // Stops once the data does not reach the start of this group, counted from the
+                    // first writeable block. For example, 20 bytes in sector 1 cover group 0 and
+                    // part of group 1, and the loop stops at group 2 (offset 32 > 20).
+                    if (sectorData.Count() <= (firstBlockInGroup - firstWriteableBlock) * BlockSizeInBytes)
                     {
                         // No more data for this sector.
                         break;
@@ -1068,6 +1086,12 @@ namespace CardEncoding
 
             foreach (var sectorNumber in newKeysAndAccessOnlySectors.Keys)
             {
+                // Directory sectors are skipped because their trailers were rewritten above.
+                if (HasMAD(newInstructions) && IsMadSector(sectorNumber))
+                {
+                    continue;
+                }
+
                 var newSector = newKeysAndAccessOnlySectors[sectorNumber];
 
                 if (newSector.AccessSettings == null)
@@ -1076,15 +1100,19 @@ namespace CardEncoding
                 }
 
                 var oldSector = oldSectors.ContainsKey(sectorNumber) ? oldSectors[sectorNumber] : null;
-                var oldKeyA = Util.HexStringToByteArray(oldSector.AccessSettings.KeyA);
-                var oldKeyB = Util.HexStringToByteArray(oldSector.AccessSettings.KeyB);
+
+                // A sector the old layout does not hold still has a factory trailer, with either
+                // factory key pair.
+                var oldKeyPairs = oldSector == null
+                    ? FactoryKeyPairs
+                    : new[] { (Util.HexStringToByteArray(oldSector.AccessSettings.KeyA), Util.HexStringToByteArray(oldSector.AccessSettings.KeyB)) };
 
                 // Authenticate with the write key of the original card, not that of the new file.
-                var authResult = AuthenticateWithWriteKeyForSectorTrailer(
+                var authResult = oldKeyPairs.Any(oldKeys => AuthenticateWithWriteKeyForSectorTrailer(
                     mifareClassic,
                     sectorNumber,
-                    oldKeyA,
-                    oldKeyB);
+                    oldKeys.Item1,
+                    oldKeys.Item2));
 
                 if (!authResult)
                 {

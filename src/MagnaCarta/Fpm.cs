@@ -55,9 +55,10 @@ namespace CardEncoding.MagnaCarta
                     // The reader name is prefixed with "PCSC/"; a reader named "ACR122" is passed
                     // as "PCSC/ACR122".
                     writeCardErrorMessage = WriteCard(data, $"PCSC/{cardReaderName}");
-                    // The database update runs even when WriteCard reported an error, because only
-                    // an exception stops it; its result is simply reported after the card error.
-                    updateInfoErrorMessage = UpdateInfo(extendedData, out updateInfoErrorCode);
+                    // The database is updated only for a card that was written, so the two never
+                    // disagree.
+                    if (writeCardErrorMessage == null)
+                        updateInfoErrorMessage = UpdateInfo(extendedData, out updateInfoErrorCode);
                 }
                 catch (Exception e)
                 {

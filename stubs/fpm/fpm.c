@@ -1,8 +1,9 @@
 /*
  * Stand-in for fpm.dll, the payment-system host library that src/MagnaCarta/Fpm.cs calls. The host
  * writes its own card data and updates its database; it is not rebuilt. This plain stand-in lays
- * the given record into a card section, answers WriteCard for PC/SC reader names, and checks the
- * extended record that UpdateInfo gets. Built to libfpm.so, which Mono loads for "fpm.dll".
+ * the given record into a card section, answers WriteCard for PC/SC reader names, and checks and
+ * counts the extended records that UpdateInfo stores. Built to libfpm.so, which Mono loads for
+ * "fpm.dll".
  */
 #include <stdint.h>
 #include <stdlib.h>
@@ -137,6 +138,14 @@ char *WriteCard(const MM_DATA *data, const char *cardReaderName)
     return copy_text("No card reader found for the given name.");
 }
 
+/* The host's database, as far as a caller can see it: the number of card records stored. */
+static int stored_records;
+
+int StoredRecordCount(void)
+{
+    return stored_records;
+}
+
 char *UpdateInfo(const MM_DATA_EXT *extendedData, uint16_t *resultCode)
 {
     if (extendedData->version != SUPPORTED_VERSION)
@@ -149,6 +158,7 @@ char *UpdateInfo(const MM_DATA_EXT *extendedData, uint16_t *resultCode)
         *resultCode = DataExtEofNotFound;
         return copy_text("Record end marker not found.");
     }
+    stored_records++;
     *resultCode = NoError;
     return NULL;
 }

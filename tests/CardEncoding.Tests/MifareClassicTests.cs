@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using CardEncoding.MagnaCarta;
 using CCIParser.Chip;
@@ -96,14 +97,18 @@ namespace CardEncoding.Tests
         [InlineData(ByteOrder.BigEndian, "F6E5D4C3B2A104")]
         public void EncodingAFactoryCardWritesDataThenReplacesTheTrailers(ByteOrder order, string serialNumber)
         {
-            var result = Encode(Layout(TwoSectors(), order));
+            var instructions = TwoSectors();
+            instructions.Sectors[0] = NewSector(Access("111111111111", "222222222222"), Constant("0102030405060708090A0B0C0D0E0F1011121314"));
+
+            var result = Encode(Layout(instructions, order));
 
             Assert.True(result.Successful);
             Assert.Equal(Hex(serialNumber), result.CardSerialNumber);
             Assert.Equal(order, result.CardSerialNumberByteOrder);
             Assert.Equal(Ascii("Alice", 16), _card.Sectors[1][0]);
             Assert.Equal(Uid.Concat(new byte[9]), _card.Sectors[2][0]);
-            Assert.All(new[] { 1, 2 }, sector => Assert.Equal(Hex("111111111111" + KeyBTrailerAccess + "69222222222222"), _card.Sectors[sector][3]));
+            Assert.Equal(Hex("11121314").Concat(new byte[12]), _card.Sectors[0][2]);
+            Assert.All(new[] { 0, 1, 2 }, sector => Assert.Equal(Hex("111111111111" + KeyBTrailerAccess + "69222222222222"), _card.Sectors[sector][3]));
             Assert.Equal(Hex(FactoryTrailer), _card.Sectors[3][3]);
         }
 
@@ -214,9 +219,11 @@ namespace CardEncoding.Tests
         {
             var oldInstructions = MadLayout("B0B1B2B3B4B5");
             Assert.True(Encode(Layout(oldInstructions)).Successful);
-            var newInstructions = MadLayout("B0B1B2B3B4B5");
+            var newInstructions = MadLayout("C0C1C2C3C4C5");
             newInstructions.Mad.MadSectors[0].AID = "0105";
             newInstructions.Mad.MadSectors[0].Sector.AccessSettings = Access("777777777777", "888888888888");
+            // Sector 3 is not in the old layout, so it still has its factory trailer.
+            newInstructions.Sectors[3] = NewSector(Access("777777777777", "888888888888"), Field("name"));
 
             using (var card = CardEncoder.GetCardInstance(_reader, newInstructions, null))
             {
@@ -228,12 +235,17 @@ namespace CardEncoding.Tests
             Assert.Equal(MAD.Crc8(directory.Skip(1)), directory[0]);
             Assert.Equal(Hex("777777777777" + KeyBTrailerAccess + "69888888888888"), _card.Sectors[1][3]);
             Assert.Equal(Ascii("Carol", 16), _card.Sectors[1][0]);
+            Assert.Equal(Hex(PublicKeyA + KeyBTrailerAccess + "C1C0C1C2C3C4C5"), _card.Sectors[0][3]);
+            Assert.Equal(Hex("777777777777" + KeyBTrailerAccess + "69888888888888"), _card.Sectors[3][3]);
+            Assert.Equal(Ascii("Carol", 16), _card.Sectors[3][0]);
         }
 
         [Fact]
         public void ResettingZeroesTheSectorsAndFreesTheirMadEntries()
         {
             var instructions = MadLayout("B0B1B2B3B4B5");
+            // The directory sector need not be listed among the sectors.
+            instructions.Sectors.Remove(0);
             Assert.True(Encode(Layout(instructions)).Successful);
 
             using (var card = CardEncoder.GetCardInstance(_reader, instructions, null))
@@ -279,6 +291,9 @@ namespace CardEncoding.Tests
             Assert.Equal(Ascii("Alice", 16), _card.Sectors[1][0]);
         }
 
+        [DllImport("fpm.dll")]
+        private static extern int StoredRecordCount();
+
         [Fact]
         public void FpmReportsTheCardWriteAndTheDatabaseUpdate()
         {
@@ -288,8 +303,10 @@ namespace CardEncoding.Tests
             Assert.True(Fpm.WriteMagnaCartaDataToCardAndDatabase("Reader", new Fpm.MM_DATA(extendedData), extendedData, warnings.Add));
             Assert.Empty(warnings);
 
+            var storedRecords = StoredRecordCount();
             Assert.False(Fpm.WriteMagnaCartaDataToCardAndDatabase("", new Fpm.MM_DATA(extendedData), extendedData, warnings.Add));
             Assert.Equal("FPM failed to write to card: 'No card reader found for the given name.'", warnings.Last());
+            Assert.Equal(storedRecords, StoredRecordCount());
 
             extendedData.Version = 1;
             Assert.False(Fpm.WriteMagnaCartaDataToCardAndDatabase("Reader", new Fpm.MM_DATA(extendedData), extendedData, warnings.Add));
