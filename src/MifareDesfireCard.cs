@@ -931,8 +931,17 @@ namespace CardEncoding
                 {
                     LogInfo($"Application 0x{applicationID:X6} already exists, removing it before recreating.");
 
-                    // Deletion relies on the authentication the caller set up at card level.
-                    // Without it, the card may refuse the delete.
+                    // Deletion runs at card level. An application created before this one is
+                    // still selected, so the card level is selected and, where create and delete
+                    // need it, authenticated again.
+                    mifareDesfire.SelectCardLevel();
+
+                    if ((instructions.PiccConfiguration.KeyRequiredForCreateDelete || instructions.PiccConfiguration.KeyRequiredForDirectoryAccess)
+                        && Authenticate(mifareDesfire, 0, instructions.PiccConfiguration.CardMasterKey.Type, GetKeyByteArray(instructions.PiccConfiguration.CardMasterKey, 0, dataContext)) != MifareDesfireResponseCode.Success)
+                    {
+                        return Failed("Failed to authenticate with card master key for application deletion access.");
+                    }
+
                     var deleteStatus = mifareDesfire.DeleteApplication(applicationID);
 
                     if (deleteStatus != MifareDesfireResponseCode.Success)

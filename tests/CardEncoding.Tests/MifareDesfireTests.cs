@@ -123,6 +123,14 @@ namespace CardEncoding.Tests
             _log.Clear();
             Assert.True(Encode(instructions, new Dictionary<string, string> { ["name"] = "Alice", ["balance"] = "250" }).Successful);
             Assert.Equal(new[] { Hex("02000000"), Hex("03000000") }, _card.Applications[ApplicationId].Files[4].Records);
+
+            // A second existing application is replaced after the first one was recreated.
+            var second = new DesfireApplication { ApplicationID = "F51231", KeyType = EncryptionType.AES, NumberOfKeys = 1 };
+            second.Keys[0] = Key("30303030303030303030303030303030");
+            instructions.Applications.Add(second);
+            Assert.True(Encode(instructions, new Dictionary<string, string> { ["name"] = "Alice", ["balance"] = "250" }).Successful);
+            Assert.True(Encode(instructions, new Dictionary<string, string> { ["name"] = "Alice", ["balance"] = "250" }).Successful);
+            Assert.Equal(new[] { ApplicationId, 0xF51231 }, _card.Applications.Keys.OrderBy(id => id));
         }
 
         [Fact]
