@@ -326,9 +326,10 @@ namespace CardEncoding
                 // here. In sector 0 the loop starts at group 1.
                 for (int blockGroup = firstSectorBlockNumber; blockGroup < 3; blockGroup++)
                 {
-                    // The loop stops once the data does not reach the start of this group. For
-                    // example, 20 bytes in sector 1 cover only groups 0 and 1.
-                    if (data.Count() < FirstBlockNumberForGroup(sectorNumber, blockGroup) * BlockSizeInBytes) break;
+                    // The loop stops once the data does not reach the start of this group, counted
+                    // from the first writable block. For example, 20 bytes in sector 1 cover only
+                    // groups 0 and 1.
+                    if (data.Count() <= (FirstBlockNumberForGroup(sectorNumber, blockGroup) - firstSectorBlockNumber) * BlockSizeInBytes) break;
                     // Groups without access settings, or with no write key, are skipped without
                     // error.
                     if (!accessSettings.BlockAccessSettings.ContainsKey(blockGroup) || accessSettings.GetWriteKeyName(blockGroup) == SectorKeyName.NoAccess) continue;

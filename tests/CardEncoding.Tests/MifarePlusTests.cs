@@ -13,8 +13,6 @@ namespace CardEncoding.Tests
 {
     public class MifarePlusTests
     {
-        private static readonly byte[] DefaultKey = MifarePlusConnection.KnownDefaultKeys.First();
-
         // Plain communication off, data blocks 000, trailer written with key B (011), GPB 69.
         private const string SectorTrailer = "0000000000" + "00" + "7F0788" + "69" + "000000000000";
 
@@ -111,12 +109,17 @@ namespace CardEncoding.Tests
             card.SectorKeys[1] = new[] { Hex(Key("A1")), Hex(Key("B1")) };
             card.SectorKeys[2] = new[] { Hex(Key("A2")), Hex(Key("B2")) };
             card.Sectors[1][3] = Hex(SectorTrailer);
+            card.SectorKeys[0] = new[] { Hex(Key("A0")), Hex(Key("B0")) };
+            var layout = Layout();
+            layout.Sectors[0] = new Sector { AccessSettings = Access(Key("A0"), Key("B0")) };
+            layout.Sectors[0].DataElements.Add(Constant("0102030405060708090A0B0C0D0E0F1011121314"));
 
-            Assert.True(Encode(Layout()));
+            Assert.True(Encode(layout));
 
             Assert.Equal(Ascii("Alice", 16), card.Sectors[1][0]);
-            Assert.Equal(new byte[16], card.Sectors[0][1]);
-            Assert.Equal(DefaultKey, card.SectorKeys[0][0]);
+            Assert.Equal(Hex("0102030405060708090A0B0C0D0E0F10"), card.Sectors[0][1]);
+            Assert.Equal(Hex("11121314").Concat(new byte[12]), card.Sectors[0][2]);
+            Assert.Equal(Hex(Key("A0")), card.SectorKeys[0][0]);
 
             card.SectorKeys[1][1] = Hex(Key("EE"));
             Assert.False(Encode(Layout()));
