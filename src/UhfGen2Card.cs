@@ -46,7 +46,7 @@ namespace CardEncoding
 
             if(!_tagReader.IsConnectedToCard)
             {
-                if (_tagReader.ConnectToCard(TimeSpan.Zero) != CardConnectResult.Connected)
+                if (_tagReader.ConnectToCard(timeout ?? TimeSpan.Zero) != CardConnectResult.Connected)
                 {
                     return false;
                 }
@@ -119,20 +119,12 @@ namespace CardEncoding
                     }
                 }
 
-                // Locks are applied with an all-zero password before any new passwords are set, so
-                // the password used for locking is the zero value, not the one about to be
-                // written.
+                // New passwords are set before the locks, because a permanently locked password
+                // bank can no longer be written. The locks then use the access password the tag
+                // holds.
                 if (instructions.ApplyBankSettings)
                 {
                     var zero = new byte[4] { 0x00, 0x00, 0x00, 0x00 };
-
-                    // The kill and access passwords are set after the locks; reordering would make
-                    // the locks run against a tag whose access password is no longer zero.
-                    _tagReader.SetBankAccess(UhfGen2Bank.Reserved_Kill, zero, IsLocked(instructions.KillPasswordAccess), IsPermanent(instructions.KillPasswordAccess));
-                    _tagReader.SetBankAccess(UhfGen2Bank.Reserved_Access, zero, IsLocked(instructions.AccessPasswordAccess), IsPermanent(instructions.AccessPasswordAccess));
-                    _tagReader.SetBankAccess(UhfGen2Bank.EPC, zero, IsLocked(instructions.EpcAccess), IsPermanent(instructions.EpcAccess));
-                    _tagReader.SetBankAccess(UhfGen2Bank.TID, zero, IsLocked(instructions.TidAccess), IsPermanent(instructions.TidAccess));
-                    _tagReader.SetBankAccess(UhfGen2Bank.User, zero, IsLocked(instructions.UserMemoryAccess), IsPermanent(instructions.UserMemoryAccess));
 
                     if (killPassword != null)
                     {
@@ -151,6 +143,14 @@ namespace CardEncoding
                             _tagReader.SetAccessPassword(accessPassword);
                         }
                     }
+
+                    // A password that was not written leaves the zero password for the locks.
+                    var lockPassword = accessPassword == null || accessPassword.All(b => b == 0) ? zero : accessPassword;
+                    _tagReader.SetBankAccess(UhfGen2Bank.Reserved_Kill, lockPassword, IsLocked(instructions.KillPasswordAccess), IsPermanent(instructions.KillPasswordAccess));
+                    _tagReader.SetBankAccess(UhfGen2Bank.Reserved_Access, lockPassword, IsLocked(instructions.AccessPasswordAccess), IsPermanent(instructions.AccessPasswordAccess));
+                    _tagReader.SetBankAccess(UhfGen2Bank.EPC, lockPassword, IsLocked(instructions.EpcAccess), IsPermanent(instructions.EpcAccess));
+                    _tagReader.SetBankAccess(UhfGen2Bank.TID, lockPassword, IsLocked(instructions.TidAccess), IsPermanent(instructions.TidAccess));
+                    _tagReader.SetBankAccess(UhfGen2Bank.User, lockPassword, IsLocked(instructions.UserMemoryAccess), IsPermanent(instructions.UserMemoryAccess));
                 }
                 else
                 {

@@ -26,7 +26,7 @@ namespace CardEncoding.Tests
                 KillPassword = Hex("0506"),
                 ApplyBankSettings = true,
                 KillPasswordAccess = ReadAccess.NotAccessible,
-                AccessPasswordAccess = ReadAccess.NotAccessible,
+                AccessPasswordAccess = ReadAccess.PermanentlyNotAccessible,
                 EpcAccess = ReadAccess.NotAccessible,
                 UserMemoryAccess = ReadAccess.PermanentlyNotAccessible
             };
@@ -37,7 +37,7 @@ namespace CardEncoding.Tests
         }
 
         [Fact]
-        public void EncodingATagWritesTheBanksThenLocksThenSetsThePasswords()
+        public void EncodingATagWritesTheBanksThenSetsThePasswordsThenLocks()
         {
             var tag = new SimulatedUhfTag(Uid, Hex("300000000000"));
             var reader = new SimulatedUhfTagReader("UHF") { Card = tag };
@@ -53,6 +53,7 @@ namespace CardEncoding.Tests
             Assert.Equal(Hex("01020304"), tag.Banks[UhfGen2Bank.Reserved_Access]);
             Assert.Equal((true, false), tag.Locks[UhfGen2Bank.EPC]);
             Assert.Equal((true, true), tag.Locks[UhfGen2Bank.User]);
+            Assert.Equal((true, true), tag.Locks[UhfGen2Bank.Reserved_Access]);
             Assert.Equal((false, false), tag.Locks[UhfGen2Bank.TID]);
 
             // The locks now hold: the access password is set, so the zero password no longer works.
