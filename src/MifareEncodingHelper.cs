@@ -184,8 +184,8 @@ namespace CardEncoding
                         return inputFormat == InputFormat.Hexadecimal ? strHex : System.Numerics.BigInteger.Parse("0" + strHex, System.Globalization.NumberStyles.HexNumber).ToString();
                     }
                 case DataFormat.BCDPreceededByLength:
-                    // Returns only the single byte after the length byte, as ASCII.
-                    return Encoding.ASCII.GetString(cardData.Skip(1).Take(1).ToArray());
+                    // The first byte gives the number of BCD bytes that follow it.
+                    return ChipEncoding.Util.Data.BcdToBigInteger(cardData.Skip(1).Take(cardData.FirstOrDefault()).ToArray()).ToString();
                 case DataFormat.Hid35BitCorporate1000:
                     return GetWiegandCardNumber(cardData, 15, 16).ToString();
                 case DataFormat.Hid36Bit:

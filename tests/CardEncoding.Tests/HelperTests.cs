@@ -82,7 +82,7 @@ namespace CardEncoding.Tests
         [InlineData(DataFormat.PcdNoFivePacked, InputFormat.Decimal, ByteOrder.BigEndian, "123456789099", "1234567890")]
         [InlineData(DataFormat.Binary, InputFormat.Hexadecimal, ByteOrder.LittleEndian, "0102", "0201")]
         [InlineData(DataFormat.Binary, InputFormat.Decimal, ByteOrder.BigEndian, "EF01", "61185")]
-        [InlineData(DataFormat.BCDPreceededByLength, InputFormat.Decimal, ByteOrder.BigEndian, "024142", "A")]
+        [InlineData(DataFormat.BCDPreceededByLength, InputFormat.Decimal, ByteOrder.BigEndian, "03123456FF", "123456")]
         [InlineData(DataFormat.Hid35BitCorporate1000, InputFormat.Decimal, ByteOrder.BigEndian, "0001579A00", "43981")]
         [InlineData(DataFormat.HexToDecimalText, InputFormat.Decimal, ByteOrder.BigEndian, "30413042", "0B0A")]
         [InlineData(DataFormat.HexTextString, InputFormat.Decimal, ByteOrder.LittleEndian, "0102", "0102")]
