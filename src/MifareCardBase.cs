@@ -213,6 +213,16 @@ namespace CardEncoding
             DisconnectFromCard();
             return Failed("Failed to establish context: {0}", ex.Message);
          }
+         finally
+         {
+            // DisconnectFromCard does nothing while not connected, so a failed attempt releases
+            // the context it established here.
+            if (!IsConnected && _context != IntPtr.Zero)
+            {
+               Native.WinSCard.SCardReleaseContext(_context);
+               _context = IntPtr.Zero;
+            }
+         }
       }
 
       protected void DisconnectFromCard()
@@ -292,7 +302,15 @@ namespace CardEncoding
             scardConnectResult = TryConnect(TimeSpan.FromSeconds(5), WinSCard.Share.SCARD_SHARE_DIRECT,
                                             WinSCard.Protocol.SCARD_PROTOCOL_UNDEFINED);
          if (scardConnectResult != WinSCard.Result.Success)
+         {
+            // The old handle is already closed, so the connection is dropped with it.
+            _cardHandle = IntPtr.Zero;
+            DisconnectFromCard();
             return Failed("Failed to connect, SCardConnect returned 0x{0:X8}", unchecked((UInt32)(Int32)scardConnectResult));
+         }
+         // The owner of an adopted connection gets the new handle, as after any reconnect.
+         if (_onReconnect != null)
+            _onReconnect(_context, _cardHandle, _activeProtocol);
          try
          {
             cardReader.Reset(_cardHandle);

@@ -23,9 +23,10 @@ namespace CardEncoding
 
         /// <summary>
         /// The finalizer calls Dispose, so the card is disconnected even when callers never dispose
-        /// explicitly.
+        /// explicitly. The reader may already be finalized by then, and an exception on the
+        /// finalizer thread would end the process, so a failure is ignored.
         /// </summary>
-        ~PCSCCardBase() { Dispose(); }
+        ~PCSCCardBase() { try { Dispose(); } catch (Exception) { } }
 
         public void Dispose()
         {
