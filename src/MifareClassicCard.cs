@@ -125,16 +125,16 @@ namespace CardEncoding
 
             // No factory pair matched, so MAD and data are written with the keys configured in the
             // instructions.
-            var madWritingSucceeded2 = WriteMADSectors(mifareClassic, encodingInstructions);
+            var madWriteSucceeded = WriteMADSectors(mifareClassic, encodingInstructions);
 
-            if (!madWritingSucceeded2)
+            if (!madWriteSucceeded)
             {
                 return Failed("Failed to write MAD sectors, canceling encoding process.");
             }
 
-            var writeAllTransaksSucceeded = WriteDataToCard(mifareClassic, encodingInstructions, allData);
+            var dataWriteSucceeded = WriteDataToCard(mifareClassic, encodingInstructions, allData);
 
-            if (!writeAllTransaksSucceeded)
+            if (!dataWriteSucceeded)
             {
                 return Failed("Failed to write data to card, canceling encoding process.");
             }
@@ -262,9 +262,9 @@ namespace CardEncoding
                 }
             }
 
-            var writeAllTransaksSucceeded = WriteDataToCard(mifareClassic, newEncodingInstructions, allData);
+            var dataWriteSucceeded = WriteDataToCard(mifareClassic, newEncodingInstructions, allData);
 
-            if (!writeAllTransaksSucceeded)
+            if (!dataWriteSucceeded)
             {
                 return Failed("Failed to write data to card, canceling overwriting process.");
             }
@@ -345,10 +345,10 @@ namespace CardEncoding
                     var index = madSector.PreferredSectorNumber;
                     // Keys in dataToWrite are sector numbers, so 0 or 16 selects which directory
                     // sector is edited.
-                    var arrayNumber = index < BlockSizeInBytes ? 0 : BlockSizeInBytes;
+                    var madSectorNumber = index < BlockSizeInBytes ? 0 : BlockSizeInBytes;
                     var adjustedIndex = index < BlockSizeInBytes ? index : index - BlockSizeInBytes;
-                    dataToWrite[arrayNumber][adjustedIndex * 2] = 0x02;
-                    dataToWrite[arrayNumber][adjustedIndex * 2 + 1] = 0x00;
+                    dataToWrite[madSectorNumber][adjustedIndex * 2] = 0x02;
+                    dataToWrite[madSectorNumber][adjustedIndex * 2 + 1] = 0x00;
                 }
 
                 foreach (var madSectorNumber in madSectorNumbers)
@@ -368,9 +368,9 @@ namespace CardEncoding
                 }
             }
 
-            var writeAllTransaksSucceeded = WriteDataToCard(mifareClassic, encodingInstructions, dataToWrite);
+            var dataWriteSucceeded = WriteDataToCard(mifareClassic, encodingInstructions, dataToWrite);
 
-            if (!writeAllTransaksSucceeded)
+            if (!dataWriteSucceeded)
             {
                 return Failed("Failed to overwrite data on card, canceling card reset process.");
             }
@@ -576,15 +576,15 @@ namespace CardEncoding
             {
                 var key = sectorKeyType == MifareClassic.KeyType.MifareClassicKeyTypeA ? keyA : keyB;
 
-                var authResult2 = mifareClassic.Authenticate(
+                var writeKeyAuthResult = mifareClassic.Authenticate(
                     sectorNumber,
                     LastBlockNumberForGroup(sectorNumber, 3),
                     sectorKeyType,
                     key);
 
-                if (authResult2 != MifareClassicResponseCode.Success)
+                if (writeKeyAuthResult != MifareClassicResponseCode.Success)
                 {
-                    return Failed($"Failed to authenticate with default write key for trailer block in sector {sectorNumber}: {authResult2}.");
+                    return Failed($"Failed to authenticate with default write key for trailer block in sector {sectorNumber}: {writeKeyAuthResult}.");
                 }
             }
 
@@ -616,37 +616,37 @@ namespace CardEncoding
 
             var madSectorNumbers = instructions.CardSize == MifareClassicCardSize.OneK ? new[] { 0 } : new[] { 0, 16 };
 
-            foreach (var madSector in madSectorNumbers)
+            foreach (var madSectorNumber in madSectorNumbers)
             {
                 // Sector 0 uses key record 0 and sector 16 uses record 1, because 16 / 16 = 1.
-                var keyA = defaultKeyA ?? Util.HexStringToByteArray(instructions.Mad.Keys[madSector / BlockSizeInBytes].KeyA);
+                var keyA = defaultKeyA ?? Util.HexStringToByteArray(instructions.Mad.Keys[madSectorNumber / BlockSizeInBytes].KeyA);
 
-                if (madSector == 0 && defaultKeyA == null)
+                if (madSectorNumber == 0 && defaultKeyA == null)
                 {
                     // Regular A-key for MAD sectors is public, reset to public key if card has been configured to different A-key.
                     keyA = PublicMADKey;
                 }
 
-                var keyB = defaultKeyB ?? Util.HexStringToByteArray(instructions.Mad.Keys[madSector / BlockSizeInBytes].KeyB);
+                var keyB = defaultKeyB ?? Util.HexStringToByteArray(instructions.Mad.Keys[madSectorNumber / BlockSizeInBytes].KeyB);
 
-                var keyAuthSucceeded = AuthenticateWithWriteKeyForSectorTrailer(mifareClassic, madSector, keyA, keyB);
+                var keyAuthSucceeded = AuthenticateWithWriteKeyForSectorTrailer(mifareClassic, madSectorNumber, keyA, keyB);
 
                 if (!keyAuthSucceeded)
                 {
-                    return Failed($"Failed to authenticate with write key for MAD sector {madSector}, canceling writing MAD sectors.");
+                    return Failed($"Failed to authenticate with write key for MAD sector {madSectorNumber}, canceling writing MAD sectors.");
                 }
 
                 // Get the private key from the key record of this MAD sector.
-                var keyRecordWithPrivateKeyB = madSector == 0 ? instructions.Mad.Keys.FirstOrDefault() : instructions.Mad.Keys.Skip(1).FirstOrDefault();
+                var keyRecordWithPrivateKeyB = madSectorNumber == 0 ? instructions.Mad.Keys.FirstOrDefault() : instructions.Mad.Keys.Skip(1).FirstOrDefault();
 
                 if (keyRecordWithPrivateKeyB == null || string.IsNullOrEmpty(keyRecordWithPrivateKeyB.KeyB))
                 {
-                    return Failed($"No private MAD key found for MAD sector {madSector}, canceling writing MAD sectors.");
+                    return Failed($"No private MAD key found for MAD sector {madSectorNumber}, canceling writing MAD sectors.");
                 }
 
                 // The trailer is replaced before the directory data, so the data write below uses
                 // the new private key B.
-                var madTrailerWriteSucceeded = WriteMADSectorTrailer(mifareClassic, instructions, madSector, keyRecordWithPrivateKeyB);
+                var madTrailerWriteSucceeded = WriteMADSectorTrailer(mifareClassic, instructions, madSectorNumber, keyRecordWithPrivateKeyB);
 
                 if (!madTrailerWriteSucceeded)
                 {
@@ -654,22 +654,22 @@ namespace CardEncoding
                 }
 
                 // Authenticate with private key to write MAD.
-                var authResult4 = mifareClassic.Authenticate(
-                    madSector,
-                    LastBlockNumberForGroup(madSector, 3),
+                var authResult = mifareClassic.Authenticate(
+                    madSectorNumber,
+                    LastBlockNumberForGroup(madSectorNumber, 3),
                     MifareClassic.KeyType.MifareClassicKeyTypeB,
                     Util.HexStringToByteArray(keyRecordWithPrivateKeyB.KeyB));
 
-                if (authResult4 != MifareClassicResponseCode.Success)
+                if (authResult != MifareClassicResponseCode.Success)
                 {
-                    return Failed($"Failed to authenticate with private write key for MAD sector {madSector}: {authResult4}, canceling writing MAD sectors.");
+                    return Failed($"Failed to authenticate with private write key for MAD sector {madSectorNumber}: {authResult}, canceling writing MAD sectors.");
                 }
 
-                var start = FirstWriteableBlockForSector(madSector);
+                var start = FirstWriteableBlockForSector(madSectorNumber);
 
                 // Sector 0 takes bytes 0-31 (two blocks). Sector 16 takes the rest, bytes 32-79
                 // (three blocks).
-                var madDataForSector = madSector == 0 ? madBuffer.Take(32).ToArray() : madBuffer.Skip(32).ToArray();
+                var madDataForSector = madSectorNumber == 0 ? madBuffer.Take(32).ToArray() : madBuffer.Skip(32).ToArray();
 
                 // Integer division writes only whole 16-byte blocks. A trailing partial block
                 // would be dropped.
@@ -677,13 +677,13 @@ namespace CardEncoding
                 {
                     // Write 16 bytes at a time.
                     var response = mifareClassic.WriteBinaryData(
-                        madSector,
+                        madSectorNumber,
                         start + i,
                         madDataForSector.Skip(i * BlockSizeInBytes).Take(BlockSizeInBytes).ToArray());
 
                     if (response.Status != MifareClassicResponseCode.Success)
                     {
-                        return Failed($"Failed to write MAD data to sector {madSector}: 0x{response.ErrorCode:X4}, canceling writing MAD sectors.");
+                        return Failed($"Failed to write MAD data to sector {madSectorNumber}: 0x{response.ErrorCode:X4}, canceling writing MAD sectors.");
                     }
                 }
             }
@@ -715,11 +715,11 @@ namespace CardEncoding
             }
 
             var hasMAD = instructions.Mad.IsMultiApplicationsCard;
-            var gpB1 = instructions.CardSize == MifareClassicCardSize.OneK ? 1 : 2;
+            var madVersion = instructions.CardSize == MifareClassicCardSize.OneK ? 1 : 2;
 
             // The general purpose byte is set only in sector 0. The last two flags select
             // directory version 1 for 1K and version 2 for 4K.
-            var keyBGpb = sectorNumber == 0 ? Util.BitsToByte(true, hasMAD, false, false, false, false, gpB1 == 2, gpB1 == 1) : (byte)0x00;
+            var generalPurposeByte = sectorNumber == 0 ? Util.BitsToByte(true, hasMAD, false, false, false, false, madVersion == 2, madVersion == 1) : (byte)0x00;
 
             var madTrailerData = MifareClassicUtil.GetSectorTrailerData(
                 PublicMADKey,
@@ -728,7 +728,7 @@ namespace CardEncoding
                 MifareUtil.BlockAccessCondition.ReadKeyABWriteKeyAB,
                 MifareUtil.BlockAccessCondition.ReadKeyABWriteKeyAB,
                 MifareUtil.TrailerAccessCondition.ReadKeyABWriteKeyB,
-                keyBGpb
+                generalPurposeByte
             );
 
             var madTrailerWriteResponse = mifareClassic.WriteBinaryData(
