@@ -34,9 +34,9 @@ namespace CardEncoding
             var dataContext = new DictionaryDataContext(data, new Dictionary<string, string>(), LogInfo);
             // The serial number is stored in the data context so that sector data elements can
             // refer to it.
-            var cSN = GetCardSerialNumber(false);
-            if (cSN == null) return Failed("Failed to obtain card serial number.");
-            dataContext.SetValue(Context.Card, CardContextProperties.SerialNumber, cSN.ByteArrayToHexString());
+            var serialNumberBytes = GetCardSerialNumber(false);
+            if (serialNumberBytes == null) return Failed("Failed to obtain card serial number.");
+            dataContext.SetValue(Context.Card, CardContextProperties.SerialNumber, serialNumberBytes.ByteArrayToHexString());
             LogInfo("Checking card security level");
             var securityLevel = mifarePlus.DetectSecurityLevel(instructions.MasterKey.HexStringToByteArray());
             // At level 3, personalization is no longer possible. The code only checks whether the
@@ -181,15 +181,14 @@ namespace CardEncoding
 
                 //3. Check user manual which key type has access to change data in block, authenticate for A as default
                 var writeKeyType = SectorKeyType.KeyA;
-                // The current trailer access rule decides which key may rewrite the trailer.
-                // Condition4 allows key A, Condition5 and Condition6 allow key B, and any other
-                // condition refuses.
+                // The current trailer access rule decides which key may rewrite the trailer, and
+                // any other condition refuses.
                 var accessCondition = MifareUtil.GetTrailerAccessCondition(blockResponse.Data);
-                if (accessCondition == MifareUtil.TrailerAccessCondition.Condition4)
+                if (accessCondition == MifareUtil.TrailerAccessCondition.ReadKeyAWriteKeyA)
                 {
                     writeKeyType = SectorKeyType.KeyA;
                 }
-                else if (accessCondition == MifareUtil.TrailerAccessCondition.Condition5 || accessCondition == MifareUtil.TrailerAccessCondition.Condition6)
+                else if (accessCondition == MifareUtil.TrailerAccessCondition.ReadKeyAWriteKeyB || accessCondition == MifareUtil.TrailerAccessCondition.ReadKeyABWriteKeyB)
                 {
                     writeKeyType = SectorKeyType.KeyB;
                 }
@@ -256,22 +255,22 @@ namespace CardEncoding
                 result = mifarePlus.WriteSectorKey(sectorNumber, SectorKeyType.KeyB, privateKey);
                 if (result != MifarePlusResponseCode.Success) return Failed($"Failed to write private key for MAD sector {sectorNumber}: {result}.");
 
-                var dataBlockAccess = MifareUtil.BlockAccessCondition.Condition1;
+                var dataBlockAccess = MifareUtil.BlockAccessCondition.ReadKeyABWriteKeyAB;
                 // Plain reads stay enabled unless sector 0 configures plain communication for
                 // block 0. Sector 16 always keeps the default.
-                var readKey = true;
+                var plainBlock0 = true;
                 if (sectorNumber == 0)
                 {
                     dataBlockAccess = MifareEncodingHelper.GetBlockAccessCondition(keySettings.BlockAccessSettings[0]);
-                    if (keySettings.PlainCommunications.ContainsKey(0)) readKey = keySettings.PlainCommunications[0];
+                    if (keySettings.PlainCommunications.ContainsKey(0)) plainBlock0 = keySettings.PlainCommunications[0];
                 }
                 var hasMifareCardBackup = true; //Does always have MIFARE Card Backup, otherwise restricted for owner
                 var isMultiApplicationsCard = instructions.Mad.IsMultiApplicationsCard;
                 var dataSectorVersion = 2; //Based either on default MIFARE or MIFARE Plus MAD, MIFARE Nano isn't default yet.
                 // Only sector 0 gets this info byte built from flags. Sector 16 writes 0 in that
                 // position.
-                var crcKeyType = sectorNumber == 0 ? Util.BitsToByte(hasMifareCardBackup, isMultiApplicationsCard, false, false, false, false, dataSectorVersion == 2, dataSectorVersion == 1) : (byte)0x00; //Byte 9 is not backwards compatible with MIFARE Classic
-                var trailerData = MifarePlusUtil.GetSectorTrailerData(dataBlockAccess, MifareUtil.BlockAccessCondition.Condition1, MifareUtil.BlockAccessCondition.Condition1, MifareUtil.TrailerAccessCondition.Condition6, crcKeyType, readKey, true, true, true);
+                var generalPurposeByte = sectorNumber == 0 ? Util.BitsToByte(hasMifareCardBackup, isMultiApplicationsCard, false, false, false, false, dataSectorVersion == 2, dataSectorVersion == 1) : (byte)0x00; //Byte 9 is not backwards compatible with MIFARE Classic
+                var trailerData = MifarePlusUtil.GetSectorTrailerData(dataBlockAccess, MifareUtil.BlockAccessCondition.ReadKeyABWriteKeyAB, MifareUtil.BlockAccessCondition.ReadKeyABWriteKeyAB, MifareUtil.TrailerAccessCondition.ReadKeyABWriteKeyB, generalPurposeByte, plainBlock0, true, true, true);
                 // The trailer is written only after both keys, while the session from the
                 // default-key authentication is still active.
                 result = mifarePlus.WriteBlock(sectorNumber, LastBlockNumberForGroup(sectorNumber, 3), trailerData);
@@ -332,12 +331,12 @@ namespace CardEncoding
                     if (data.Count() <= (FirstBlockNumberForGroup(sectorNumber, blockGroup) - firstSectorBlockNumber) * BlockSizeInBytes) break;
                     // Groups without access settings, or with no write key, are skipped without
                     // error.
-                    if (!accessSettings.BlockAccessSettings.ContainsKey(blockGroup) || accessSettings.GetWriteKeyName(blockGroup) == SectorKeyName.NoAccess) continue;
+                    if (!accessSettings.BlockAccessSettings.ContainsKey(blockGroup) || accessSettings.GetWriteKeyName(blockGroup) == SectorKeyName.None) continue;
 
                     //First authenticate sector block group with correct key A/B
                     var writeKeyName = accessSettings.GetWriteKeyName(blockGroup);
-                    if (writeKeyName == SectorKeyName.B2) writeKeyName = SectorKeyName.KeyA;  //Override incorrectly defined access key
-                    var encryptionKeyType = writeKeyName == SectorKeyName.KeyA ? SectorKeyType.KeyA : SectorKeyType.KeyB;
+                    if (writeKeyName == SectorKeyName.B2) writeKeyName = SectorKeyName.A;  //Override incorrectly defined access key
+                    var encryptionKeyType = writeKeyName == SectorKeyName.A ? SectorKeyType.KeyA : SectorKeyType.KeyB;
                     var key = accessSettings.GetKey(writeKeyName).HexStringToByteArray();
                     var result = mifarePlus.AuthenticateAES(sectorNumber, encryptionKeyType, key);
                     if (result != MifarePlusResponseCode.Success) return Failed($"Failed to authenticate for sector {sectorNumber}, block group {blockGroup}: {result}.");
@@ -396,7 +395,7 @@ namespace CardEncoding
                 // block, a short final block included. For example, 40 bytes produce three block writes.
                 for (int i = 0; i * BlockSizeInBytes < data.Length; i++)
                 {
-                    result = mifarePlus.WritePersonalizationBlock(sectorNumber, firstSectorBlockNumber + i, data.Skip(i * 16).Take(BlockSizeInBytes).ToArray());
+                    result = mifarePlus.WritePersonalizationBlock(sectorNumber, firstSectorBlockNumber + i, data.Skip(i * BlockSizeInBytes).Take(BlockSizeInBytes).ToArray());
                     if (result != MifarePlusResponseCode.Success) return Failed($"Failed to write data to sector {sectorNumber}: {result}.");
                 }
             }

@@ -87,9 +87,7 @@ namespace CCIParser.Chip
     public enum SectorKeyName
     {
         None,
-        NoAccess = None,
         A,
-        KeyA = A,
         B,
         AB,
         B2

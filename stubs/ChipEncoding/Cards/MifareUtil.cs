@@ -13,7 +13,6 @@ namespace ChipEncoding.Cards
         {
             Key_AB = 0b000,
             ReadKeyABWriteKeyAB = Key_AB,
-            Condition1 = Key_AB,
             Key_A = 0b001,
             MAC_KeyA = 0b010,
             MAC_AnyKey = 0b011,
@@ -31,15 +30,12 @@ namespace ChipEncoding.Cards
             MAC_KeyA = 0b000,
             Key_A = 0b001,
             ReadKeyAWriteKeyA = Key_A,
-            Condition4 = Key_A,
             MAC_AnyKey = 0b010,
             Key_B = 0b011,
             ReadKeyABWriteKeyB = Key_B,
-            Condition6 = Key_B,
             MAC_KeyAB = 0b100,
             Key_AB = 0b101,
             ReadKeyAWriteKeyB = Key_AB,
-            Condition5 = Key_AB,
             Always = 0b110,
             Never = 0b111
         }
