@@ -46,7 +46,7 @@ namespace CardEncoding
 
             if(!_tagReader.IsConnectedToCard)
             {
-                if (_tagReader.ConnectToCard(timeout ?? TimeSpan.Zero) != CardConnectResult.Connected)
+                if (_tagReader.ConnectToCard(timeout ?? TimeSpan.Zero) != CardConnectResult.Success)
                 {
                     return false;
                 }
@@ -60,7 +60,7 @@ namespace CardEncoding
             // make sure the reader is connected to a card
             if (!_tagReader.IsConnectedToCard)
             {
-                if (_tagReader.ConnectToCard(TimeSpan.Zero) != CardConnectResult.Connected)
+                if (_tagReader.ConnectToCard(TimeSpan.Zero) != CardConnectResult.Success)
                 {
                     return false;
                 }
@@ -102,20 +102,20 @@ namespace CardEncoding
                 }
 
                 // write user memory
-                if (instructions.Files.TryGetValue(0, out var epcFile))
+                if (instructions.Files.TryGetValue(0, out var userMemoryFile))
                 {
-                    var newFile0 = epcFile.DataElements.Resolve(context).ToByteArray(true);
+                    var newUserMemory = userMemoryFile.DataElements.Resolve(context).ToByteArray(true);
 
                     // An odd length is only warned about and still written, since Gen2 memory is
                     // addressed in 2-byte words.
-                    if (newFile0.Length % 2 != 0)
+                    if (newUserMemory.Length % 2 != 0)
                     {
                         LogWarning($"Memory bank data length must be a multiple of 2.");
                     }
 
-                    if (newFile0.Length > 0)
+                    if (newUserMemory.Length > 0)
                     {
-                        _tagReader.WriteToBank(UhfGen2Bank.User, newFile0);
+                        _tagReader.WriteToBank(UhfGen2Bank.User, newUserMemory);
                     }
                 }
 
@@ -171,7 +171,7 @@ namespace CardEncoding
             // make sure context is initialized
             if (!_tagReader.IsConnectedToCard)
             {
-                if (_tagReader.ConnectToCard(TimeSpan.Zero) != CardConnectResult.Connected)
+                if (_tagReader.ConnectToCard(TimeSpan.Zero) != CardConnectResult.Success)
                 {
                     return false;
                 }
@@ -194,7 +194,7 @@ namespace CardEncoding
             // make sure context is initialized
             if (!_tagReader.IsConnectedToCard)
             {
-                if (_tagReader.ConnectToCard(TimeSpan.Zero) != CardConnectResult.Connected)
+                if (_tagReader.ConnectToCard(TimeSpan.Zero) != CardConnectResult.Success)
                 {
                     return false;
                 }
@@ -204,8 +204,7 @@ namespace CardEncoding
 
             var instructions = cci.EncodingInstructions as UhfGen2Instructions;
 
-            // The cast already yields null on a wrong type, so this is a null check.
-            if (!(instructions is UhfGen2Instructions))
+            if (instructions == null)
             {
                 return Failed("Incorrect UHF Gen2 encoding instructions.");
             }
@@ -220,7 +219,7 @@ namespace CardEncoding
         {
             if(!_tagReader.IsConnectedToCard)
             {
-                if(_tagReader.ConnectToCard(TimeSpan.Zero) != CardConnectResult.Connected)
+                if(_tagReader.ConnectToCard(TimeSpan.Zero) != CardConnectResult.Success)
                 {
                     return null;
                 }
@@ -233,7 +232,7 @@ namespace CardEncoding
         {
             if (!_tagReader.IsConnectedToCard)
             {
-                if (_tagReader.ConnectToCard(TimeSpan.Zero) != CardConnectResult.Connected)
+                if (_tagReader.ConnectToCard(TimeSpan.Zero) != CardConnectResult.Success)
                 {
                     // A failed connect returns null here, while wrong instructions return an empty
                     // dictionary.
@@ -245,7 +244,7 @@ namespace CardEncoding
 
             var instructions = cci.EncodingInstructions as UhfGen2Instructions;
 
-            if (!(instructions is UhfGen2Instructions))
+            if (instructions == null)
             {
                 LogWarning("Incorrect UHF Gen2 encoding instructions.");
                 return new Dictionary<string, string>();
@@ -259,7 +258,7 @@ namespace CardEncoding
 
         protected void LogInfo(string message) => Log(EncodingLogLevel.Info, message);
 
-        protected void LogWarning(string message) => Log(EncodingLogLevel.Warn, message);
+        protected void LogWarning(string message) => Log(EncodingLogLevel.Warning, message);
 
         protected void LogCritical(string message) => Log(EncodingLogLevel.Critical, message);
 

@@ -6,7 +6,6 @@ namespace ChipEncoding
         Debug,
         Info,
         Warning,
-        Warn = Warning,
         Error,
         Critical
     }
@@ -14,7 +13,6 @@ namespace ChipEncoding
     public enum CardConnectResult
     {
         Success,
-        Connected = Success,
         NoCardPresent
     }
 }
