@@ -215,7 +215,7 @@ namespace CardEncoding
                 return Failed($"Failed to obtain existing application IDs: {getApplicationIDsData.Status}.");
             }
 
-            var existingApplicationsIDs = getApplicationIDsData.Data;
+            var existingApplicationIDs = getApplicationIDsData.Data;
 
             foreach (var application in instructions.Applications)
             {
@@ -227,7 +227,7 @@ namespace CardEncoding
 
                 // The first application that fails stops encoding. Applications already written
                 // stay on the card.
-                if (!CreateOrRecreateApplication(mifareDesfire, instructions, application, existingApplicationsIDs, dataContext))
+                if (!CreateOrRecreateApplication(mifareDesfire, instructions, application, existingApplicationIDs, dataContext))
                 {
                     return Failed("Failed to encode card.");
                 }
@@ -410,7 +410,7 @@ namespace CardEncoding
                 return Failed($"Failed to obtain existing application IDs: {getApplicationIDsData.Status}.");
             }
 
-            var existingApplicationsIDs = getApplicationIDsData.Data;
+            var existingApplicationIDs = getApplicationIDsData.Data;
 
             foreach (var application in newInstructions.Applications)
             {
@@ -423,7 +423,7 @@ namespace CardEncoding
                     mifareDesfire, 
                     newInstructions, 
                     application, 
-                    existingApplicationsIDs, 
+                    existingApplicationIDs, 
                     dataContext))
                 {
                     return Failed("Failed to encode card.");
@@ -1277,9 +1277,9 @@ namespace CardEncoding
                 {
                     // Only the first data element sets the initial value. If there is none, the
                     // value stays 0. Any exception from resolving it turns into a failure.
-                    var firstOrDefault = file.DataElements.FirstOrDefault();
-                    if (firstOrDefault != null)
-                        initialValue = firstOrDefault.ResolveInt(dataContext);
+                    var initialValueElement = file.DataElements.FirstOrDefault();
+                    if (initialValueElement != null)
+                        initialValue = initialValueElement.ResolveInt(dataContext);
                 }
                 catch (Exception e)
                 {
@@ -1312,7 +1312,7 @@ namespace CardEncoding
             {
                 LogInfo($"Creating linear record file {fileNumber} in application 0x{applicationID:X6}.");
 
-                var createLinearRecordFile = mifareDesfire.CreateLinearRecordFile(
+                var createLinearRecordFileStatus = mifareDesfire.CreateLinearRecordFile(
                     (byte)fileNumber,
                     GetCommunicationMode(file.FileCommMode),
                     GetFileAccessRights(file.ReadAccess),
@@ -1323,9 +1323,9 @@ namespace CardEncoding
                     file.MaximumNumberOfRecords,
                     file.IsoFileID);
 
-                if (createLinearRecordFile != MifareDesfireResponseCode.Success)
+                if (createLinearRecordFileStatus != MifareDesfireResponseCode.Success)
                 {
-                    return Failed($"Failed to create linear record file: {createLinearRecordFile}.");
+                    return Failed($"Failed to create linear record file: {createLinearRecordFileStatus}.");
                 }
 
                 // Authenticate for file write access
@@ -1342,7 +1342,7 @@ namespace CardEncoding
             {
                 LogInfo($"Creating cyclic record file {fileNumber} in application 0x{applicationID:X6}.");
 
-                var createCyclicRecordFile = mifareDesfire.CreateCyclicRecordFile(
+                var createCyclicRecordFileStatus = mifareDesfire.CreateCyclicRecordFile(
                     (byte)fileNumber,
                     GetCommunicationMode(file.FileCommMode),
                     GetFileAccessRights(file.ReadAccess),
@@ -1353,9 +1353,9 @@ namespace CardEncoding
                     file.MaximumNumberOfRecords,
                     file.IsoFileID);
 
-                if (createCyclicRecordFile != MifareDesfireResponseCode.Success)
+                if (createCyclicRecordFileStatus != MifareDesfireResponseCode.Success)
                 {
-                    return Failed($"Failed to create cyclic record file: {createCyclicRecordFile}.");
+                    return Failed($"Failed to create cyclic record file: {createCyclicRecordFileStatus}.");
                 }
 
                 // Authenticate for file write access
@@ -1688,7 +1688,7 @@ namespace CardEncoding
 
             // Mirroring runs after diversification, so the diversified key is the one that gets
             // reversed.
-            if (desfireKey.ByteOrder == CCIParser.Chip.ByteOrder.LowHigh)
+            if (desfireKey.ByteOrder == CCIParser.Chip.ByteOrder.LittleEndian)
             {
                 return keyBytes.MirrorBytes();
             }

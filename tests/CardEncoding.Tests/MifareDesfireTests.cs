@@ -182,7 +182,7 @@ namespace CardEncoding.Tests
             application.Keys[1].Diversification = KeyDiversificationType.AES;
             application.Keys[1].DiversificationInput.Add(new DiversificationInput { StaticData = "00102030405060708090A0B0C0D0E0F0" });
             application.Keys[2] = Key("000102030405060708090A0B0C0D0E0F");
-            application.Keys[2].ByteOrder = ByteOrder.LowHigh;
+            application.Keys[2].ByteOrder = ByteOrder.LittleEndian;
 
             Assert.True(Encode(instructions).Successful);
 

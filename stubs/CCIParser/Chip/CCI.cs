@@ -70,8 +70,7 @@ namespace CCIParser.Chip
     public enum ByteOrder
     {
         LittleEndian,
-        BigEndian,
-        LowHigh = LittleEndian
+        BigEndian
     }
 
     public enum CommunicationMode
