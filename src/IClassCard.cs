@@ -397,8 +397,7 @@ namespace CardEncoding
                 }
                 else
                 {
-                    var keyNumber = OmnikeyKeyNumber.TemporaryKey;
-                    return (iClass.Authenticate(OmnikeyKeyNumber.TemporaryKey, applicationID), keyNumber);
+                    return (iClass.Authenticate(OmnikeyKeyNumber.TemporaryKey, applicationID), OmnikeyKeyNumber.TemporaryKey);
                 }
             }
 
