@@ -108,27 +108,27 @@ namespace CardEncoding
         {
             // Encrypting one zero block under the key gives the base value that the two doubling
             // steps below start from.
-            var l_ = Encryption.EncryptAES_CBC(cloningProtectionKey, new byte[16], new byte[16]);
+            var l = Encryption.EncryptAES_CBC(cloningProtectionKey, new byte[16], new byte[16]);
 
-            var l = ChipEncoding.Util.BitShiftLeft(l_);
+            var k1 = ChipEncoding.Util.BitShiftLeft(l);
 
             // The carry test uses the byte before shifting; when its top bit was set, 0x87 is
             // folded into the last byte.
-            if ((l_[0] & 0x80) != 0)
-            {
-                l[l.Length - 1] ^= 0x87;
-            }
-
-            var l2 = ChipEncoding.Util.BitShiftLeft(l);
-
             if ((l[0] & 0x80) != 0)
             {
-                l2[l2.Length - 1] ^= 0x87;
+                k1[k1.Length - 1] ^= 0x87;
+            }
+
+            var k2 = ChipEncoding.Util.BitShiftLeft(k1);
+
+            if ((k1[0] & 0x80) != 0)
+            {
+                k2[k2.Length - 1] ^= 0x87;
             }
 
             // Builds a 32-byte block of 0x01, the card ID, 0x80, then zeros; the card ID may be at
             // most 30 bytes or the repeat count goes negative.
-            var p = new byte[] { 0x01 }
+            var message = new byte[] { 0x01 }
                 .Concat(cardID)
                 .Concat(new byte[] { 0x80 })
                 .Concat(Enumerable.Repeat<byte>(0x00, 32 - cardID.Length - 2))
@@ -136,24 +136,22 @@ namespace CardEncoding
 
             for (int i = 0; i < 16; i++)
             {
-                p[i + 16] ^= l2[i];
+                message[i + 16] ^= k2[i];
             }
 
-            var x1_ = Encryption.EncryptAES_CBC(cloningProtectionKey, new byte[16], p);
+            var cbcOutput = Encryption.EncryptAES_CBC(cloningProtectionKey, new byte[16], message);
 
             // Only the final 16-byte CBC block is kept as the key for the last step.
-            var x4 = x1_.Skip(x1_.Length - 16).ToArray();
+            var derivedKey = cbcOutput.Skip(cbcOutput.Length - 16).ToArray();
 
             // The card ID padded with 0x80 and zeros to 16 bytes; this limits the card ID to 15
             // bytes.
-            var k1p = cardID
+            var paddedCardID = cardID
                 .Concat(new byte[] { 0x80 })
                 .Concat(Enumerable.Repeat<byte>(0x00, 16 - cardID.Length - 1))
                 .ToArray();
 
-            var sig = ChipEncoding.Encryption.AES_CMAC(x4, k1p, data).Take(8).ToArray();
-
-            return sig;
+            return ChipEncoding.Encryption.AES_CMAC(derivedKey, paddedCardID, data).Take(8).ToArray();
         }
     }
 }
